@@ -1,0 +1,121 @@
+using Avalonia;
+using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Ellerel.Companion.App.Services;
+using Ellerel.CompanionProtocol;
+
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+
+namespace Ellerel.Companion.App.ViewModels;
+
+/// <summary>
+/// One entry in a tab's issue list, tied to the tree node of the element it names so selecting it
+/// can reveal that node.
+/// </summary>
+internal sealed class IssueViewModel
+{
+    public IssueViewModel(IssueDto dto, TreeNodeViewModel node)
+    {
+        ElementId = dto.ElementId;
+        Kind = dto.Kind;
+        Node = node;
+        DisplayText = Describe(dto);
+    }
+
+    public int ElementId { get; }
+    public string Kind { get; }
+    public TreeNodeViewModel Node { get; }
+    public string DisplayText { get; }
+
+    /// <summary>
+    /// Falls back to the raw kind string when the catalog has no entry for it, so an unknown kind
+    /// still shows.
+    /// </summary>
+    private static string Describe(IssueDto dto)
+    {
+        Ellerel.Diagnostics.DiagnosticInfo? diag =
+            Ellerel.Diagnostics.DiagnosticCatalog.ForIssueKind(dto.Kind);
+        // The catalog entry is the source of truth for the issue's title;
+        // the dump's own `Message` may narrate the same fact but the
+        // companion shows the st00x id + short title so the panel reads
+        // in the same vocabulary as `ellerel --explain`.
+        string titlePart = diag is null
+            ? dto.Kind
+            : $"{diag.Id} {diag.Title}";
+        // PageIndex is zero-based; users see one-based numbers, so index 0 reads as "Page 1".
+        if (dto.PageIndex is int page)
+            return $"Page {page + 1} - {titlePart}: {dto.Message}";
+        return $"{titlePart}: {dto.Message}";
+    }
+}
+
+internal sealed partial class MainWindowViewModel : ObservableObject
+{
+    [ObservableProperty] public partial string Title { get; set; } = "Ellerel Companion";
+    [ObservableProperty] public partial string Status { get; set; } = "Starting…";
+    [ObservableProperty] public partial EditorKind Editor { get; set; }
+    [ObservableProperty] public partial DocumentTabViewModel? SelectedTab { get; set; }
+    public ObservableCollection<DocumentTabViewModel> Tabs { get; } = [];
+    public double RenderScaling { get; set; } = 1;
+
+    /// <summary>
+    /// Restores the saved editor choice; assigning Editor here also runs OnEditorChanged, which
+    /// writes the same value back.
+    /// </summary>
+    public MainWindowViewModel()
+    {
+        Editor = SettingsStore.Load().Editor;
+    }
+
+    public Action<string>? CopyToClipboard { get; set; }
+
+    /// <summary>
+    /// The clipboard callback is copied onto the tab at creation, so it must be set before
+    /// documents arrive; setting it later reaches only new tabs.
+    /// </summary>
+    public void LoadDocument(DocumentEnvelope envelope)
+    {
+        var tab = new DocumentTabViewModel(envelope, DateTimeOffset.Now, RenderScaling)
+        {
+            CopyToClipboard = CopyToClipboard
+        };
+        Tabs.Add(tab);
+        SelectedTab = tab;
+        Status = $"{Tabs.Count} document(s) open - Ctrl/Cmd+Click an element to jump to its source.";
+    }
+
+    [RelayCommand]
+    private void CloseTab(DocumentTabViewModel tab)
+    {
+        // A tab not in the list is ignored, so a repeated close never disposes twice.
+        var index = Tabs.IndexOf(tab);
+        if (index < 0)
+            return;
+        Tabs.RemoveAt(index);
+        tab.Dispose();
+        // Selection moves to the tab now at the same index, or the new last one when the closed
+        // tab was last; e.g. closing index 2 of 3 selects index 1.
+        if (ReferenceEquals(SelectedTab, tab))
+            SelectedTab = Tabs.Count == 0 ? null : Tabs[Math.Min(index, Tabs.Count - 1)];
+    }
+
+    /// <summary>
+    /// Every change is written at once, with the second settings value always false.
+    /// </summary>
+    partial void OnEditorChanged(EditorKind value)
+    {
+        SettingsStore.Save(new CompanionSettings(value, false));
+    }
+
+    public static EditorKind[] EditorChoices { get; } =
+    [
+        EditorKind.AUTO,
+        EditorKind.RIDER,
+        EditorKind.VS_CODE,
+        EditorKind.VISUAL_STUDIO
+    ];
+}

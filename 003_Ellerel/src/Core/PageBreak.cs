@@ -1,0 +1,6 @@
+namespace Ellerel.Core;
+
+/// <summary>
+/// Carries no data; where it sits among elements is the whole instruction.
+/// </summary>
+public sealed record PageBreak : IElement;

@@ -1,0 +1,11 @@
+namespace Ellerel.Core;
+
+/// <summary>
+/// Equality compares Verbs by list reference, not element by element.
+/// </summary>
+internal sealed record VectorPath(
+    IReadOnlyList<VectorPathVerb> Verbs,
+    bool EvenOdd);
+
+internal abstract record VectorPathVerb;
+internal sealed record VectorMoveTo(float X, float Y) : VectorPathVerb;

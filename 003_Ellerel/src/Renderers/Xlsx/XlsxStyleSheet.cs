@@ -1,0 +1,29 @@
+using Nfs = DocumentFormat.OpenXml.Spreadsheet;
+
+namespace Ellerel.Renderers.Xlsx;
+
+/// <summary>
+/// A font's resolved styling.
+/// </summary>
+internal sealed record XlsxFontStyle(
+    bool Bold,
+    bool Italic,
+    bool Underline,
+    float FontSize,
+    Ellerel.Core.Color? Color,
+    string FontFamily,
+    bool Strikethrough = false,
+    Ellerel.Core.TextScript Script = Ellerel.Core.TextScript.NORMAL);
+
+/// <summary>
+/// A cell format combination: the indices into the font, fill and border tables plus the
+/// alignment and indent it carries.
+/// </summary>
+internal sealed record XlsxCellFormat(
+    int FontId,
+    int FillId,
+    int BorderId,
+    Nfs.HorizontalAlignmentValues? HorizontalAlignment,
+    Nfs.VerticalAlignmentValues? VerticalAlignment,
+    int Indent = 0,
+    uint ReadingOrder = 0);
