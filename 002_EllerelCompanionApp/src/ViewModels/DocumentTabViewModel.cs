@@ -377,10 +377,10 @@ internal sealed partial class DocumentTabViewModel : ObservableObject, IDisposab
         }
 
         // Adding the count before the second modulo keeps the index non-negative when stepping
-        // back; from -1 with 5 matches, NextMatch gives 0 and PreviousMatch gives (-2 % 5 + 5) % 5
-        // = 3... so the first backward step lands on the fourth match from the start under this
-        // formula.
-        _searchIndex = ((_searchIndex + direction) % _searchMatches.Count + _searchMatches.Count) % _searchMatches.Count;
+        // back. With no current match a backward step starts from 0, so from -1 with 5 matches
+        // NextMatch gives 0 and PreviousMatch gives (-1 % 5 + 5) % 5 = 4, the last match.
+        var from = _searchIndex < 0 && direction < 0 ? 0 : _searchIndex;
+        _searchIndex = ((from + direction) % _searchMatches.Count + _searchMatches.Count) % _searchMatches.Count;
         SearchStatus = $"{_searchIndex + 1} of {_searchMatches.Count}";
         SelectNode(_searchMatches[_searchIndex]); // highlights the match on the pages and expands the tree to show it
     }
