@@ -43,8 +43,8 @@ internal static class CompanionGeometry
 
         // Fixed 800 width and 24 row-height fallback. Tables are left unsplit here because
         // ComputeSection repaginates them itself.
-        var engine = new DocumentLayoutEngine(containerWidth: 800, minRowHeight: preprocessed.MinRowHeight ?? 24, hyphenationLanguage: preprocessed.HyphenationLanguage);
-        var fullLayout = engine.Layout(preprocessed, splitTables: false);
+        var engine = new DocumentLayoutEngine(documentWidth: 800, rowHeight: preprocessed.MinRowHeight ?? 24, hyphenationLanguage: preprocessed.HyphenationLanguage);
+        var fullLayout = engine.Layout(preprocessed, preprocess: false);
 
         var hitboxes = new List<HitboxDto>();
 

@@ -46,6 +46,9 @@ internal static class ElementTreeBuilder
             Id: 0,
             Kind: "Document",
             Label: document.Metadata?.Title ?? "Document",
+            SourceFile: null,
+            SourceLine: null,
+            SearchText: null,
             Children: children);
         return (root, ids);
     }
@@ -66,8 +69,8 @@ internal static class ElementTreeBuilder
             Id: id,
             Kind: kindOverride ?? element.GetType().Name,
             Label: LabelFor(element),
-            File: location?.File,
-            Line: location?.Line,
+            SourceFile: location?.File,
+            SourceLine: location?.Line,
             SearchText: SearchTextFor(element),
             Children: ChildrenOf(element).Select(child => BuildNode(child, ids)).ToArray());
     }

@@ -11,9 +11,9 @@ internal sealed record TreeNodeDto(
     int Id,
     string Kind,
     string Label,
-    string SourceFile,
+    string? SourceFile,
     int? SourceLine,
-    string SearchText,
+    string? SearchText,
     IReadOnlyList<TreeNodeDto> Children);
 
 internal sealed record IssueDto(int ElementId, string Kind, string Message, int? PageIndex);

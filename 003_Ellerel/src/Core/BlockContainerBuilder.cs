@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Ellerel.Core.Text;
 using Ellerel.Layout;
 
 namespace Ellerel.Core;

@@ -5,6 +5,9 @@ namespace Ellerel.Core;
 /// </summary>
 internal static class ImageArguments
 {
+    /// <summary>Validates image data alone, where no size or alignment applies.</summary>
+    public static void Validate(byte[] data) => Validate(data, null, null, null);
+
     /// <summary>
     /// Validates image constructor arguments before an Image instance is created.
     /// </summary>
@@ -68,7 +71,7 @@ internal static class ImageParser
         // Called only for its exception, so unsupported formats fail before Identify reads the
         // header.
         GetFormat(data);
-        SixLabors.ImageSharp.ImageInfo info = SixLabors.ImageSharp.Image.Identify(data);
+        SixLabors.ImageSharp.IImageInfo info = SixLabors.ImageSharp.Image.Identify(data);
         return (info.Width, info.Height);
     }
 
@@ -95,15 +98,9 @@ internal static class ImageParser
     /// <summary>Detect standalone image format from incoming bytes.</summary>
     private static SixLabors.ImageSharp.Formats.IImageFormat DetectFormat(byte[] data)
     {
-        try
-        {
-            return SixLabors.ImageSharp.Image.DetectFormat(data);
-        }
-        catch (SixLabors.ImageSharp.UnknownImageFormatException)
-        {
-            // The ImageSharp exception is mapped so every rejection from this parser surfaces as
-            // NotSupportedException.
-            throw new NotSupportedException("The image data is not in a format Ellerel can embed (format detection failed).");
-        }
+        // ImageSharp gives null for data it cannot detect; every rejection from this parser
+        // surfaces as NotSupportedException.
+        return SixLabors.ImageSharp.Image.DetectFormat(data)
+            ?? throw new NotSupportedException("The image data is not in a format Ellerel can embed (format detection failed).");
     }
 }

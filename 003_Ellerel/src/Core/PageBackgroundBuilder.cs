@@ -59,6 +59,16 @@ public sealed partial class PageBackgroundBuilder
         return this;
     }
 
+    /// <summary>Everything set so far; empty when nothing was.</summary>
+    internal PageBackground BuildOrEmpty() => new()
+    {
+        Color = _color,
+        Gradient = _gradient,
+        ImageData = _imageData,
+        Vector = _vector,
+        ImageFit = _imageFit,
+    };
+
     /// <summary>
     /// Returns null rather than an empty background when nothing was set, so callers only need a
     /// null check.

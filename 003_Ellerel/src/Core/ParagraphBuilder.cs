@@ -26,7 +26,7 @@ public sealed class ParagraphBuilder {
         ArgumentNullException.ThrowIfNull(content);
         // Text is added as a non-inline run, unlike Span, which stays in the same flowing text
         // context.
-        var run = new Text(content, style, inline: false);
+        var run = new Text(content, style, Inline: false);
         _elements.Add(run);
         // The source location is registered after the run is added, keyed to that run instance.
         SourceCapture.Register(run, sourceFile, sourceLine);
@@ -43,7 +43,7 @@ public sealed class ParagraphBuilder {
         [System.Runtime.CompilerServices.CallerFilePath] string? sourceFile = null,
         [System.Runtime.CompilerServices.CallerLineNumber] int sourceLine = 0) {
         ArgumentNullException.ThrowIfNull(content);
-        var run = new Text(content, style, inline: true);
+        var run = new Text(content, style, Inline: true);
         _elements.Add(run);
         SourceCapture.Register(run, sourceFile, sourceLine);
         return this;
@@ -62,7 +62,7 @@ public sealed class ParagraphBuilder {
         ArgumentNullException.ThrowIfNull(text);
         // Both text and url must be non-null; neither is checked for emptiness or format.
         ArgumentNullException.ThrowIfNull(url);
-        var link = new TextLink(text, url, style, inline: false);
+        var link = new TextLink(text, url, style, Inline: false);
         _elements.Add(link);
         SourceCapture.Register(link, sourceFile, sourceLine);
         return this;
@@ -80,7 +80,7 @@ public sealed class ParagraphBuilder {
         [System.Runtime.CompilerServices.CallerLineNumber] int sourceLine = 0) {
         ArgumentNullException.ThrowIfNull(text);
         ArgumentNullException.ThrowIfNull(url);
-        var link = new TextLink(text, url, style, inline: true);
+        var link = new TextLink(text, url, style, Inline: true);
         _elements.Add(link);
         SourceCapture.Register(link, sourceFile, sourceLine);
         return this;
@@ -114,7 +114,7 @@ public sealed class ParagraphBuilder {
         [System.Runtime.CompilerServices.CallerFilePath] string? sourceFile = null,
         [System.Runtime.CompilerServices.CallerLineNumber] int sourceLine = 0) {
         // A null format is passed through unchanged and left to the renderer's default.
-        var field = new DocumentField(FieldKind.RENDER_DATE, style, format: format);
+        var field = new DocumentField(FieldKind.RENDER_DATE, style, DateFormat: format);
         _elements.Add(field);
         SourceCapture.Register(field, sourceFile, sourceLine);
         return this;
@@ -124,9 +124,9 @@ public sealed class ParagraphBuilder {
     public ParagraphBuilder PageXofY(TextStyle? style = null,
         [System.Runtime.CompilerServices.CallerFilePath] string? sourceFile = null,
         [System.Runtime.CompilerServices.CallerLineNumber] int sourceLine = 0) {
-        var page = new Text("Page ", style, inline: true);
+        var page = new Text("Page ", style, Inline: true);
         var current = new DocumentField(FieldKind.PAGE_NUMBER, style);
-        var middle = new Text(" of ", style, inline: true);
+        var middle = new Text(" of ", style, Inline: true);
         var total = new DocumentField(FieldKind.TOTAL_PAGES, style);
         // The four parts are added together and in reading order; inserting anything between them
         // would split the phrase.
@@ -182,7 +182,7 @@ public sealed class ParagraphBuilder {
         ArgumentNullException.ThrowIfNull(text);
         // The plain-text overload wraps the note in a one-run inline paragraph with no style, so
         // it matches what the builder overload would produce from a single Span.
-        return AddFootnote(new Ellerel.Core.Paragraph([new Text(text, inline: true)]), markerStyle, sourceFile, sourceLine);
+        return AddFootnote(new Ellerel.Core.Paragraph([new Text(text, Inline: true)]), markerStyle, sourceFile, sourceLine);
     }
 
     /// <summary>A note whose body is built like a paragraph, so it may hold links and styled runs.</summary>

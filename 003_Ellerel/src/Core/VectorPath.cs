@@ -6,6 +6,3 @@ namespace Ellerel.Core;
 internal sealed record VectorPath(
     IReadOnlyList<VectorPathVerb> Verbs,
     bool EvenOdd);
-
-internal abstract record VectorPathVerb;
-internal sealed record VectorMoveTo(float X, float Y) : VectorPathVerb;

@@ -163,20 +163,20 @@ internal sealed class FontFace
 
 		PdfFontDescriptorMetrics descriptor = new
 		(
-			bBox:
+			FontBBox:
 			[
 				(int)Math.Round(bboxLeft * scale),
 				(int)Math.Round(bboxBottom * scale),
 				(int)Math.Round(bboxRight * scale),
 				(int)Math.Round(bboxTop * scale)
 			],
-			ascent: ascent,
-			descent: (int)Math.Round(metrics.HorizontalMetrics.Descender * scale),
-			capHeight: capHeight,
-			italicAngle: metrics.ItalicAngle,
-			stemV: description.Style.HasFlag(FontStyle.Bold) ? 120 : 80,
-			flags: ResolveFlags(description.Style),
-			bitmap: 0
+			Ascent: ascent,
+			Descent: (int)Math.Round(metrics.HorizontalMetrics.Descender * scale),
+			CapHeight: capHeight,
+			ItalicAngle: metrics.ItalicAngle,
+			StemV: description.Style.HasFlag(FontStyle.Bold) ? 120 : 80,
+			Flags: ResolveFlags(description.Style),
+			MissingWidth: 0
 		);
 
 		// Created at SHAPING_EM so shaped advances and offsets come out directly in 1000-unit

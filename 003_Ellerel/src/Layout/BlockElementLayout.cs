@@ -249,7 +249,7 @@ internal static class BlockElementLayout
 
         // With zero intrinsic width, there is no pixel size to keep, so the natural rule applies.
         // With zero intrinsic height the result is full width with height 0.
-        if (fit == ImageFit.Natural || intrinsicW == 0)
+        if (fit == ImageFit.WIDTH || intrinsicW == 0)
         {
             // Target is the full content width, height follows the aspect ratio.
             var naturalHeight = intrinsicW > 0

@@ -137,7 +137,7 @@ internal sealed class DocumentLayoutEngine : ILayoutEngine
         {
             return new FieldFormatter(
                 new FieldContext(PageNumber: 1, TotalPages: isPageless ? 1 : 99, renderDate),
-                pageByField: null);
+                pageNumberByField: null);
         }
 
         // Page number 1 is only the fallback; fields listed in the plan's map take their measured

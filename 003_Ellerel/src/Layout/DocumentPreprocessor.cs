@@ -29,30 +29,34 @@ internal static class DocumentPreprocessor
                 {
                     // The section is copied before its lists are replaced, so the caller's section
                     // keeps its own elements and bands.
-                    var copy = section with { };
-                    copy.Elements = [.. section.Elements.Select(element => ResolveElement(element, defaultStyle, defaultParagraphStyle))];
-                    copy.Header = ResolveBand(section.Header, defaultStyle, defaultParagraphStyle);
-                    copy.Footer = ResolveBand(section.Footer, defaultStyle, defaultParagraphStyle);
-                    copy.FirstPageHeader = ResolveBand(section.FirstPageHeader, defaultStyle, defaultParagraphStyle);
-                    copy.FirstPageFooter = ResolveBand(section.FirstPageFooter, defaultStyle, defaultParagraphStyle);
+                    var copy = section with
+                    {
+                        Elements = [.. section.Elements.Select(element => ResolveElement(element, defaultStyle, defaultParagraphStyle))],
+                        Header = ResolveBand(section.Header, defaultStyle, defaultParagraphStyle),
+                        Footer = ResolveBand(section.Footer, defaultStyle, defaultParagraphStyle),
+                        FirstPageHeader = ResolveBand(section.FirstPageHeader, defaultStyle, defaultParagraphStyle),
+                        FirstPageFooter = ResolveBand(section.FirstPageFooter, defaultStyle, defaultParagraphStyle)
+                    };
                     return copy;
                 })
                 .ToArray();
             IReadOnlyList<Section> sectionList = [.. sections];
 
-            var copied = document with { };
             var elements = new List<IElement>();
             // With sections present, the document's own top-level elements are not restyled; they
             // are replaced by the sections' restyled elements joined in section order.
             elements.AddRange(sectionList.SelectMany(s => s.Elements));
-            copied.Elements = [.. elements];
-            copied.Sections = sectionList;
-            // Document-level bands apply across sections, so they are restyled here as well as
-            // each section's own bands.
-            copied.PageHeader = ResolveBand(document.PageHeader, defaultStyle, defaultParagraphStyle);
-            copied.PageFooter = ResolveBand(document.PageFooter, defaultStyle, defaultParagraphStyle);
-            copied.FirstPageHeader = ResolveBand(document.FirstPageHeader, defaultStyle, defaultParagraphStyle);
-            copied.FirstPageFooter = ResolveBand(document.FirstPageFooter, defaultStyle, defaultParagraphStyle);
+            var copied = document with
+            {
+                Elements = [.. elements],
+                Sections = sectionList,
+                // Document-level bands apply across sections, so they are restyled here as well as
+                // each section's own bands.
+                PageHeader = ResolveBand(document.PageHeader, defaultStyle, defaultParagraphStyle),
+                PageFooter = ResolveBand(document.PageFooter, defaultStyle, defaultParagraphStyle),
+                FirstPageHeader = ResolveBand(document.FirstPageHeader, defaultStyle, defaultParagraphStyle),
+                FirstPageFooter = ResolveBand(document.FirstPageFooter, defaultStyle, defaultParagraphStyle)
+            };
             return copied;
         }
 

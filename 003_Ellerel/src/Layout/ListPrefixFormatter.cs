@@ -27,7 +27,7 @@ internal static class ListPrefixFormatter
 
     public static string Format(X.DocList list, int index)
     {
-        if (list.Kind == X.ListKind.BULLET)
+        if (list.Kind == X.ListKind.UNORDERED)
         {
             // A null glyph falls back to the default bullet; the trailing space always separates
             // the prefix from the item text.

@@ -80,12 +80,12 @@ internal static class TocLayout {
         var indent = (entry.Level - 1) * toc.IndentPerLevel;
         // The reserved width comes from a fixed string of zeros, not the real number, so titles
         // truncate identically before and after page numbers are substituted.
-        var numberWidth = measurer.MeasureLine(new string('0', RESERVED_DIGITS).AsSpan(), entryStyle);
+        var numberWidth = measurer.MeasureLine(new string('0', RESERVED_DIGITS).AsSpan(), entryStyle, TextDirection.AUTO);
         // Clamped at zero for deep indents on a narrow column; the title then shrinks to a lone
         // ellipsis.
         var availableTitleWidth = Math.Max(0f, contentWidth - indent - numberWidth - 2 * LEADER_GAP);
         var title = Truncate(entry.Title, availableTitleWidth, measurer, entryStyle);
-        var titleWidth = measurer.MeasureLine(title.AsSpan(), entryStyle);
+        var titleWidth = measurer.MeasureLine(title.AsSpan(), entryStyle, TextDirection.AUTO);
 
         entryBox.Children.Add(new(indent, entryBox.Y, titleWidth, lineHeight, new Text(title, entryStyle), title,
             new TextFragmentInfo(0f, false, TextDirection.AUTO)));
@@ -96,7 +96,7 @@ internal static class TocLayout {
     /// of <paramref name="entryBox"/> regardless of how wide the title turned out to be.</summary>
     private static void AppendLeaderAndNumber(LayoutBox entryBox, TableOfContents toc, float titleRight, string number,
         float contentWidth, float lineHeight, TextMeasurer measurer, TextStyle entryStyle) {
-        var numberWidth = measurer.MeasureLine(number.AsSpan(), entryStyle);
+        var numberWidth = measurer.MeasureLine(number.AsSpan(), entryStyle, TextDirection.AUTO);
         // The number is right-aligned to the content edge, so its start depends on its own
         // measured width, not on the reserved column.
         var numberX = contentWidth - numberWidth;
@@ -104,7 +104,7 @@ internal static class TocLayout {
         if (toc.Leader == TocLeader.DOTS) {
             var leaderStart = titleRight + LEADER_GAP;
             var leaderEnd = numberX - LEADER_GAP;
-            var dotWidth = measurer.MeasureLine(LEADER_DOT.ToString().AsSpan(), entryStyle);
+            var dotWidth = measurer.MeasureLine(LEADER_DOT.ToString().AsSpan(), entryStyle, TextDirection.AUTO);
             // Floor keeps the dots inside the gap; a zero dot width would divide by zero, so it
             // yields no dots. A negative gap gives a non-positive count and no dots.
             var dotCount = dotWidth > 0f ? (int)MathF.Floor((leaderEnd - leaderStart) / dotWidth) : 0;
@@ -126,17 +126,17 @@ internal static class TocLayout {
     /// actually happens.</summary>
     private static string Truncate(string title, float availableWidth, TextMeasurer measurer, TextStyle entryStyle) {
         // A title that fits is returned as is, with no ellipsis.
-        if (measurer.MeasureLine(title.AsSpan(), entryStyle) <= availableWidth) {
+        if (measurer.MeasureLine(title.AsSpan(), entryStyle, TextDirection.AUTO) <= availableWidth) {
             return title;
         }
 
-        var ellipsisWidth = measurer.MeasureLine(ELLIPSIS.AsSpan(), entryStyle);
+        var ellipsisWidth = measurer.MeasureLine(ELLIPSIS.AsSpan(), entryStyle, TextDirection.AUTO);
         var length = title.Length;
         // Removes one character at a time from the end until the shortened text plus the ellipsis
         // fits; measurement is repeated for each length.
         while (length > 0) {
             length--;
-            if (measurer.MeasureLine(title.AsSpan(0, length), entryStyle) + ellipsisWidth <= availableWidth) {
+            if (measurer.MeasureLine(title.AsSpan(0, length), entryStyle, TextDirection.AUTO) + ellipsisWidth <= availableWidth) {
                 break;
             }
         }

@@ -14,14 +14,14 @@ internal static class DocxConversions
     /// A dimension below one twip cannot be represented and would otherwise
     /// serialize as zero; it floors to one twip instead.
     /// </remarks>
-    public static int ToTwips(float points)
+    public static int ToTwips(this float points)
         => Math.Max(1, (int)MathF.Round(points * TWIPS_PER_POINT));
 
     /// <summary>
     /// Flattens ARGB to RGB by alpha compositing against white; OOXML colors
     /// carry no alpha.
     /// </summary>
-    public static string ToOpaqueHex(Core.Color color)
+    public static string ToOpaqueHex(this Core.Color color)
     {
         // Fully opaque colours are written directly as two uppercase hex digits per channel.
         if (color.Alpha == 255)
@@ -35,7 +35,7 @@ internal static class DocxConversions
         return $"{Over(color.Red):X2}{Over(color.Green):X2}{Over(color.Blue):X2}";
     }
 
-    public static BorderValues ToBorderValue(Core.LineStyle style) => style switch
+    public static BorderValues ToBorderValue(this Core.LineStyle style) => style switch
     {
         Core.LineStyle.DASHED => BorderValues.Dashed,
         Core.LineStyle.DOTTED => BorderValues.Dotted,

@@ -3,6 +3,8 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Footer = DocumentFormat.OpenXml.Wordprocessing.Footer;
 using Header = DocumentFormat.OpenXml.Wordprocessing.Header;
+using Document = DocumentFormat.OpenXml.Wordprocessing.Document;
+using PageSize = DocumentFormat.OpenXml.Wordprocessing.PageSize;
 using Ellerel.Abstractions;
 using Ellerel.Core;
 using Ellerel.Layout;
@@ -25,6 +27,123 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
         _metadata = metadata;
         _watermark = watermark;
         _language = hyphenationLanguage;
+    }
+
+    public byte[] Render(LayoutBox document)
+    {
+        ArgumentNullException.ThrowIfNull(document);
+        var renderDate = FieldResolver.ResolveRenderDate(_metadata);
+        // Each section is laid out as its own root; a document without sections is one root.
+        IReadOnlyList<LayoutBox> roots = document.Sections is null ? [document] : [.. document.Sections.Select(s => s.Root)];
+
+        using var stream = new MemoryStream();
+        using (var package = WordprocessingDocument.Create(stream, WordprocessingDocumentType.Document))
+        {
+            var mainPart = package.AddMainDocumentPart();
+            OpenXmlMetadataWriter.Apply(package, "rIdCoreProperties", _metadata);
+            var nextRelId = 1;
+            var imageIndex = 1;
+
+            var images = new List<(IElement Element, LayoutBox Box)>();
+            foreach (var root in roots) CollectImages(root, images);
+            var imageRefs = new Dictionary<IElement, ImageRef>(ReferenceEqualityComparer.Instance);
+            foreach (var (element, box) in images)
+                imageRefs[element] = RegisterGraphicParts(element, box, imageIndex++, ref nextRelId, mainPart.AddImagePart);
+
+            var urls = new List<string>();
+            foreach (var root in roots) CollectHyperlinkUrls(root, urls);
+            var hyperlinkRelIds = urls.ToDictionary(url => url,
+                url => mainPart.AddHyperlinkRelationship(new Uri(url, UriKind.RelativeOrAbsolute), true).Id);
+
+            // Footnotes are numbered on across sections.
+            var notes = FootnoteCollector.ByGroup([.. roots.Select(TopLevelElements)]).SelectMany(group => group).ToList();
+            var footnoteNumbers = NumbersOf(notes);
+            if (notes.Count > 0)
+                mainPart.AddNewPart<FootnotesPart>($"rId{nextRelId++}").Footnotes = DocxFootnoteBuilder.Build(notes, hyperlinkRelIds);
+
+            var listNumIds = new Dictionary<LayoutBox, int>();
+            foreach (var child in roots.SelectMany(root => root.Children).Where(child => child.SourceElement is DocList))
+                listNumIds[child] = listNumIds.Count + 1;
+            if (listNumIds.Count > 0)
+                mainPart.AddNewPart<NumberingDefinitionsPart>($"rId{nextRelId++}").Numbering = DocxListBuilder.BuildNumbering(listNumIds);
+
+            // A table of contents is a field that Word fills in when the document is opened.
+            AddSettingsPart(mainPart, $"rId{nextRelId++}", roots.Any(root => root.Children.Any(child => child.SourceElement is TableOfContents)));
+            if (_language is not null) AddLanguageStyles(mainPart, $"rId{nextRelId++}");
+
+            var body = new Body();
+            var headingOrdinal = 0;
+            for (var i = 0; i < roots.Count; i++)
+            {
+                var refs = AddBands(mainPart, roots[i], ref nextRelId, ref imageIndex, footnoteNumbers, renderDate);
+                AppendBlocks(body, roots[i], imageRefs, listNumIds, hyperlinkRelIds, footnoteNumbers, renderDate, ref headingOrdinal);
+                var sectionProperties = BuildSectionProperties(roots[i].Pages, refs.HeaderRelId, refs.FooterRelId, refs.FirstHeaderRelId, refs.FirstFooterRelId);
+                // Every section but the last ends in a paragraph that carries its properties; the
+                // last section's properties are the body's last child.
+                body.Append(i == roots.Count - 1 ? sectionProperties : new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new ParagraphProperties(sectionProperties)));
+            }
+
+            mainPart.Document = new Document(body);
+            mainPart.Document.Save();
+        }
+
+        return stream.ToArray();
+    }
+
+    /// <summary>
+    /// Adds the header and footer parts of one section. A header part is also made for the
+    /// watermark and the page background, which Word draws from the header.
+    /// </summary>
+    private SectionPartRefs AddBands(MainDocumentPart mainPart, LayoutBox root, ref int nextRelId, ref int imageIndex,
+        IReadOnlyDictionary<IElement, int> footnoteNumbers, DateTimeOffset renderDate)
+    {
+        if (root.Pages is not { } pages) return new SectionPartRefs(null, null, null, null);
+        var paintsPage = _watermark is not null || root.Background is { IsEmpty: false };
+        var empty = new LayoutBox(0, 0, 0, 0);
+
+        string? Band(LayoutBox? box, bool isHeader, bool needed, ref int nextRelId, ref int imageIndex)
+        {
+            if (box is null && !needed) return null;
+            var plan = new BandPartPlan(box ?? empty, pages, $"rId{nextRelId++}", isHeader ? root.Background : null);
+            OpenXmlPartContainer part = isHeader
+                ? plan.HeaderPart = mainPart.AddNewPart<HeaderPart>(plan.RelId)
+                : plan.FooterPart = mainPart.AddNewPart<FooterPart>(plan.RelId);
+
+            // Images and links of a band are relationships of the band's own part.
+            var images = new List<(IElement Element, LayoutBox Box)>();
+            CollectImages(plan.Box, images);
+            var bandRelId = 1;
+            var imageRefs = new Dictionary<IElement, ImageRef>(ReferenceEqualityComparer.Instance);
+            foreach (var (element, imageBox) in images)
+                imageRefs[element] = RegisterGraphicParts(element, imageBox, imageIndex++, ref bandRelId,
+                    (type, id) => isHeader ? plan.HeaderPart!.AddImagePart(type, id) : plan.FooterPart!.AddImagePart(type, id));
+            var urls = new List<string>();
+            CollectHyperlinkUrls(plan.Box, urls);
+            var hyperlinkRelIds = urls.ToDictionary(url => url,
+                url => part.AddHyperlinkRelationship(new Uri(url, UriKind.RelativeOrAbsolute), true).Id);
+
+            var blocks = new Body();
+            var headingOrdinal = 0;
+            AppendBlocks(blocks, plan.Box, imageRefs, new Dictionary<LayoutBox, int>(), hyperlinkRelIds, footnoteNumbers, renderDate, ref headingOrdinal);
+            List<OpenXmlElement> content = [.. blocks.ChildElements.Select(child => child.CloneNode(true))];
+            if (plan.HeaderPart is { } headerPart)
+            {
+                InjectWatermark(headerPart, content, plan.Pages);
+                InjectPageBackground(plan.Background, headerPart, content, plan.Pages);
+            }
+
+            // A header or footer needs at least one paragraph.
+            if (content.Count == 0) content.Add(new DocumentFormat.OpenXml.Wordprocessing.Paragraph());
+            if (plan.HeaderPart is not null) plan.HeaderPart.Header = new Header(content);
+            else plan.FooterPart!.Footer = new Footer(content);
+            return plan.RelId;
+        }
+
+        return new SectionPartRefs(
+            Band(pages.HeaderBox, true, paintsPage, ref nextRelId, ref imageIndex),
+            Band(pages.FooterBox, false, false, ref nextRelId, ref imageIndex),
+            Band(pages.FirstPageHeaderBox, true, paintsPage && pages.FirstPageFooterBox is not null, ref nextRelId, ref imageIndex),
+            Band(pages.FirstPageFooterBox, false, false, ref nextRelId, ref imageIndex));
     }
 
     // Registers the image relationship on the header part first, then

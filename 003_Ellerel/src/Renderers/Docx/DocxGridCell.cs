@@ -2,7 +2,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Ellerel.Core;
 using Ellerel.Layout;
-using Ellerel.Text;
 
 namespace Ellerel.Renderers.Docx;
 

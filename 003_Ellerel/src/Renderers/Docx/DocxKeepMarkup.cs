@@ -1,5 +1,8 @@
 using DocumentFormat.OpenXml.Wordprocessing;
 using Ellerel.Core;
+using Paragraph = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
+using Table = DocumentFormat.OpenXml.Wordprocessing.Table;
+using TableRow = DocumentFormat.OpenXml.Wordprocessing.TableRow;
 
 namespace Ellerel.Renderers.Docx;
 

@@ -2,6 +2,8 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Ellerel.Core;
 using Ellerel.Layout;
+using Paragraph = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
+using ListItem = Ellerel.Core.ListItem;
 
 namespace Ellerel.Renderers.Docx;
 
@@ -26,10 +28,10 @@ internal static class DocxListBuilder
             paragraphs.Add(DocxParagraphBuilder.BuildParagraph(
                 listItem.Content,
                 hyperlinkRelIds: hyperlinkRelIds,
-                numId: numId,
+                numberingId: numId,
                 renderDate: renderDate,
                 imageRefs: imageRefs,
-                listLevel: level));
+                numberingLevel: level));
 
             // Only the first nested list of an item is emitted; it shares the parent's numId one
             // level deeper, so numbering continues within a single definition.

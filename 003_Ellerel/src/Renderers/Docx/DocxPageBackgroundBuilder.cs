@@ -4,6 +4,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using Ellerel.Core;
 using System.Text;
 using Color = Ellerel.Core.Color;
+using Paragraph = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
 
 namespace Ellerel.Renderers.Docx;
 

@@ -231,7 +231,7 @@ internal static partial class DocxParagraphBuilder
         }
 
         // Every kind other than PAGE and RENDER_DATE is written as NUMPAGES.
-        var instruction = field.Kind == FieldKind.PAGE ? " PAGE " : " NUMPAGES ";
+        var instruction = field.Kind == FieldKind.PAGE_NUMBER ? " PAGE " : " NUMPAGES ";
 
         var beginRun = new Run { RunProperties = BuildRunProperties(field.Style) };
         // Dirty asks Word to recalculate the field when it opens the document.
@@ -250,6 +250,32 @@ internal static partial class DocxParagraphBuilder
 
         // A cached placeholder makes the field render a number even if a viewer does not evaluate it.
         return [beginRun, instructionRun, separateRun, BuildRun(field.Style, "1"), endRun];
+    }
+
+    /// <summary>
+    /// The run formatting of a style, in the element order the schema requires. A family this
+    /// library resolves itself is written as the Office font it stands in for.
+    /// </summary>
+    public static RunProperties BuildRunProperties(TextStyle? style)
+    {
+        var family = style?.FontFamily is not { } requested ? DefaultFontFamily
+            : FontDefaults.IsKnownFamily(requested) ? FontDefaults.OfficeName(FontDefaults.Classify(requested)) : requested;
+        var properties = new RunProperties(new RunFonts { Ascii = family, HighAnsi = family, ComplexScript = family });
+        if (style?.FontWeight.IsBold() == true) properties.Append(new Bold());
+        if (style?.Italic == true) properties.Append(new Italic());
+        if (style?.Strikethrough == true) properties.Append(new Strike());
+        if (style?.Color is { } color) properties.Append(new DocumentFormat.OpenXml.Wordprocessing.Color { Val = color.ToOpaqueHex() });
+        if (style?.LetterSpacing is { } spacing && spacing != 0) properties.Append(new Spacing { Val = spacing.ToTwips() });
+        // Sizes are in half-points: 10 pt is 20.
+        var halfPoints = ((int)Math.Round((style?.FontSize ?? DEFAULT_FONT_SIZE) * 2)).ToString(CultureInfo.InvariantCulture);
+        properties.Append(new FontSize { Val = halfPoints }, new FontSizeComplexScript { Val = halfPoints });
+        if (style?.Underline == true) properties.Append(new Underline { Val = UnderlineValues.Single });
+        if (style?.Script is TextScript.SUPERSCRIPT or TextScript.SUBSCRIPT)
+            properties.Append(new VerticalTextAlignment
+            {
+                Val = style.Script == TextScript.SUPERSCRIPT ? VerticalPositionValues.Superscript : VerticalPositionValues.Subscript
+            });
+        return properties;
     }
 
     public static Run BuildRun(TextStyle? style, string value) // Caller skips empty chunks.

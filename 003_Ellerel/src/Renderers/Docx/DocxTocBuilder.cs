@@ -4,6 +4,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 
 using Ellerel.Core;
 
+using Paragraph = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
 using HyperlinkType = DocumentFormat.OpenXml.Wordprocessing.Hyperlink;
 using OxRun = DocumentFormat.OpenXml.Wordprocessing.Run;
 using OxText = DocumentFormat.OpenXml.Wordprocessing.Text;

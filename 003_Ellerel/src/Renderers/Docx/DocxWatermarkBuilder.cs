@@ -6,6 +6,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using Ellerel.Core;
 using Ellerel.Fonts.Shared;
 using Color = Ellerel.Core.Color;
+using Paragraph = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
 using Lock = DocumentFormat.OpenXml.Vml.Office.Lock;
 using Path = DocumentFormat.OpenXml.Vml.Path;
 using Run = DocumentFormat.OpenXml.Wordprocessing.Run;

@@ -133,7 +133,7 @@ internal static class HtmlConversions
     /// </summary>
     public static string? ListStyleType(DocList list)
     {
-        if (list.Kind == ListKind.BULLETED)
+        if (list.Kind == ListKind.UNORDERED)
         {
             // The trailing space inside the quotes separates the marker from the item text.
             return string.IsNullOrEmpty(list.Bullet)

@@ -176,7 +176,7 @@ internal static class HtmlTableBuilder
         for (int i = 0; i < rows.Count; i++)
         {
             var row = rows[fromStart ? i : rows.Count - 1 - i];
-            if (row.Kind != kind || row.Repeat != default(Core.RowHeaderRepeat))
+            if (row.Kind != kind || row.Repeat != default(Core.TableRowRepeat))
                 break;
             count++;
         }

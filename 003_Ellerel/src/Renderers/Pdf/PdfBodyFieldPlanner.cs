@@ -82,7 +82,7 @@ internal static class PdfBodyFieldPlanner
     /// </summary>
     private static void CollectPageNumberFields(LayoutBox box, IReadOnlyList<float> breaks, int pageNumberOffset, Dictionary<DocumentField, int> pageByField)
     {
-        if (box.SourceElement is DocumentField field && field.Kind == FieldKind.PAGE)
+        if (box.SourceElement is DocumentField field && field.Kind == FieldKind.PAGE_NUMBER)
         {
             // PageIndexOf is 0-based, hence the +1; with two earlier pages and index 0 the field
             // maps to page 3.

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Ellerel.Core;
 using Ellerel.Fonts;
@@ -342,6 +343,43 @@ internal sealed partial class PdfContentStreamBuilder
                 _builder.Append(" 0 Ts");
             }
         }
+    }
+
+    /// <summary>
+    /// Shows shaped glyphs as one TJ array of two-byte glyph ids (Identity-H), recording each glyph
+    /// on the font. Between glyphs, the numbers (thousandths of an em, moving the pen back when
+    /// positive) turn the font's own advance into the shaped one, place GPOS x offsets, and widen
+    /// each stretchable space by <paramref name="justifyExtraPerSpace"/> points.
+    /// </summary>
+    private void AppendGlyphArray(LoadedFont font, string value, ReadOnlySpan<RunGlyph> glyphs, float fontSize,
+        float justifyExtraPerSpace)
+    {
+        var spaceAdjust = fontSize > 0 ? justifyExtraPerSpace * 1000f / fontSize : 0f;
+        var pending = 0f;
+        _builder.Append('[');
+        foreach (var glyph in glyphs)
+        {
+            var width = RuntimeFontResolver.RecordGlyph(font, glyph, value);
+            pending -= glyph.XOffset1000;
+            if (pending != 0)
+            {
+                _builder.Append(PdfSyntax.FormatNumber(pending)).Append(' ');
+            }
+
+            _builder.Append('<').Append(glyph.Gid.ToString("X4", CultureInfo.InvariantCulture)).Append('>');
+            pending = width - glyph.Advance1000 + glyph.XOffset1000;
+            if (IsStretchableSpaceAt(value, glyph))
+            {
+                pending -= spaceAdjust;
+            }
+        }
+
+        if (pending != 0)
+        {
+            _builder.Append(' ').Append(PdfSyntax.FormatNumber(pending));
+        }
+
+        _builder.Append("] TJ");
     }
 
     private static bool IsStretchableSpaceAt(string source, RunGlyph glyph)

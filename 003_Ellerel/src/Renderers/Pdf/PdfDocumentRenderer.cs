@@ -351,7 +351,7 @@ internal sealed class PdfDocumentRenderer(
 		// yields a valid page.
 		var pageW = Math.Max(MINIMUM_PAGE_SIZE, document.Width);
 		var pageH = Math.Max(MINIMUM_PAGE_SIZE, document.Height);
-		var annotations = PdfResourceCollector.ComputeAnnotations(allCells, pageH, Thickness.Zero);
+		var annotations = PdfResourceCollector.ComputeAnnotations(allCells, pageH, Thickness.Zero, 0f);
 
 		var watermarkContext = CreateWatermarkContext(pageW, pageH, out var watermarkImageBox);
 		PdfPageBackgroundContext?[] backgroundContexts = [CreateBackgroundContext(document.Background, pageW, pageH)];

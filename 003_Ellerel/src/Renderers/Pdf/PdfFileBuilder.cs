@@ -75,9 +75,11 @@ internal sealed class PdfFileBuilder
             shadings?.Count ?? 0,
             attachments.Count,
             outline?.Count ?? 0,
-            hasOutputIntent: standard != PdfStandard.PDF_A4,
-            hasMetadata: standard != PdfStandard.PDF20,
-            hasEncryption: encryption is not null,
+            // PDF/A-4 has no Info dictionary; plain PDF 2.0 has no PDF/A metadata, output intent
+            // or ICC profile.
+            includeInfoDictionary: standard != PdfStandard.PDF_A4,
+            includePdfAScaffolding: standard != PdfStandard.PDF20,
+            includeEncrypt: encryption is not null,
             formXObjectCount: formXObjects?.Count ?? 0);
         // One timestamp is shared, so without metadata the creation and modification dates are
         // identical. The same modification date is also used on every attachment.

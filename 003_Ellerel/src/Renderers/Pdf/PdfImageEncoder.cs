@@ -3,6 +3,7 @@ using Ellerel.Layout;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using SixLabors.ImageSharp.PixelFormats;
+using Image = SixLabors.ImageSharp.Image;
 
 namespace Ellerel.Renderers.Pdf;
 
@@ -26,7 +27,7 @@ internal static class PdfImageEncoder
     public static PdfImageData Prepare(byte[] data, LayoutBox box, string resourceName)
     {
         // Anything that isn't JPEG is parsed as PNG; other formats fail in ParseChunks.
-        return ImageParser.GetFormat(data) == ImageFormat.Jpeg
+        return ImageParser.GetFormat(data) == EmbeddedImageFormat.JPEG
             ? PrepareJpeg(data, box, resourceName)
             : PreparePng(data, box, resourceName);
     }
@@ -35,14 +36,14 @@ internal static class PdfImageEncoder
     {
         var info = Image.Identify(data);
 
-        return ImageMetadataExtensions.GetJpegMetadata(info.Metadata).ColorType switch
+        return info.Metadata.GetJpegMetadata().ColorType switch
         {
             // Grayscale and RGB/YCbCr JPEGs map onto PDF DCTDecode's own
             // supported color spaces directly, so the source bytes embed
             // unchanged: no generation loss, far smaller than Flate-of-raw
             JpegColorType.Luminance => new PdfImageData(
                 box, resourceName, info.Width, info.Height, data, "/DeviceGray", 8, "/DCTDecode"),
-            JpegColorType.Cmyk or JpegColorType.Ycck =>
+            JpegColorType.Cmyk =>
                 DecodeAndSplit(data, box, resourceName),
             _ => new PdfImageData(
                 box, resourceName, info.Width, info.Height, data, "/DeviceRGB", 8, "/DCTDecode")

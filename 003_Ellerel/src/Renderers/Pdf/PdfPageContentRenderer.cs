@@ -330,7 +330,7 @@ internal sealed class PdfPageContentRenderer
         TextAlignment? hAlign = style?.HorizontalAlignment;
         VerticalAlignment? vAlign = style?.VerticalAlignment;
 
-        ShapedRun run = GlyphShaper.ShapeLine(fontResource.Face, cell.Value.AsSpan());
+        ShapedRun run = GlyphShaper.ShapeLine(fontResource.Face, cell.Value.AsSpan(), TextDirection.AUTO);
         float width_ = run.WidthAt(fontSize);
         if (textStyle?.LetterSpacing is { } cellTracking && cellTracking != 0f)
         {

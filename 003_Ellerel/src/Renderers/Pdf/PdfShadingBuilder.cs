@@ -106,6 +106,23 @@ internal static partial class PdfShadingBuilder
     }
 
     /// <summary>
+    /// The stops in offset order, clamped to 0-1, and padded so they span the whole axis: the
+    /// first colour runs from 0 up to the first stop and the last from the last stop on to 1,
+    /// as CSS paints a gradient whose stops leave its ends open.
+    /// </summary>
+    private static IReadOnlyList<GradientStop> Normalize(IReadOnlyList<GradientStop> stops)
+    {
+        var ordered = new List<GradientStop>();
+        foreach (var stop in stops.OrderBy(s => s.Offset))
+            ordered.Add(stop with { Offset = Math.Clamp(stop.Offset, 0f, 1f) });
+        if (ordered[0].Offset > 0f)
+            ordered.Insert(0, ordered[0] with { Offset = 0f });
+        if (ordered[^1].Offset < 1f)
+            ordered.Add(ordered[^1] with { Offset = 1f });
+        return ordered;
+    }
+
+    /// <summary>
     /// A PDF shading has no alpha channel, so alpha cannot be graded along the
     /// sweep: refuse stops of differing opacity rather than render them wrongly.
     /// </summary>

@@ -50,7 +50,7 @@ internal sealed class XlsxGridBuilder
       string? oddFooter = null;
       string? firstHeader = null;
       string? firstFooter = null;
-      DateTimeOffset date = renderDate ?? FieldResolver.ResolveRenderDate();
+      DateTimeOffset date = renderDate ?? FieldResolver.ResolveRenderDate(null);
       // Keyed by instance, so two footnotes with equal content still keep their own numbers.
       var numbers = new Dictionary<IElement, int>(ReferenceEqualityComparer.Instance);
       foreach (FootnoteEntry entry in footnotes ?? [])
@@ -514,7 +514,7 @@ internal sealed class XlsxGridBuilder
       if (box.Value is not null || box.SourceElement is HorizontalLine)
       {
          cells.Add(new LayoutCell(box.X, box.Y, box.Width, box.Height, box.Value ?? string.Empty,
-            box.SourceElement, paragraph: null));
+            box.SourceElement, ParagraphStyle: null));
       }
 
       foreach (var child in box.Children)
@@ -630,7 +630,7 @@ internal sealed class XlsxGridBuilder
    // Excel's column width unit is the width of the digit 0 at the default
    // font size.
    private static readonly float ExcelColumnWidthUnit = FontStore
-      .GetBuiltin(familyName: null, italic: false, bold: false).MeasureWidth("0", 10f);
+      .GetBuiltin(fontFamily: null, italic: false, bold: false).MeasureWidth("0", 10f);
 
    // Number of grid columns covered from startColumn up to endX.
    private static int FindColumnSpan(IReadOnlyList<float> xCoordinates, int startColumn, float endX)

@@ -11,9 +11,13 @@ internal sealed record XlsxFontStyle(
     bool Underline,
     float FontSize,
     Ellerel.Core.Color? Color,
-    string FontFamily,
+    string? FontFamily,
     bool Strikethrough = false,
-    Ellerel.Core.TextScript Script = Ellerel.Core.TextScript.NORMAL);
+    Ellerel.Core.TextScript Script = Ellerel.Core.TextScript.NORMAL)
+{
+    /// <summary>The default font: 10 pt, in the sans family the writer falls back to.</summary>
+    public XlsxFontStyle() : this(false, false, false, 10f, null, null) { }
+}
 
 /// <summary>
 /// A cell format combination: the indices into the font, fill and border tables plus the
@@ -26,4 +30,8 @@ internal sealed record XlsxCellFormat(
     Nfs.HorizontalAlignmentValues? HorizontalAlignment,
     Nfs.VerticalAlignmentValues? VerticalAlignment,
     int Indent = 0,
-    uint ReadingOrder = 0);
+    uint ReadingOrder = 0)
+{
+    /// <summary>The default format: the default font, no fill, no border, no alignment.</summary>
+    public XlsxCellFormat() : this(0, 0, 0, null, null) { }
+}

@@ -7,6 +7,7 @@ using Ellerel.Fonts.Shared;
 using DocColor = DocumentFormat.OpenXml.Spreadsheet.Color;
 using CoreColor = Ellerel.Core.Color;
 using DocBorder = DocumentFormat.OpenXml.Spreadsheet.Border;
+using Colors = Ellerel.Core.Colors;
 
 internal static class XlsxStylesheetWriter
 {
