@@ -50,8 +50,16 @@ public sealed class FontFamily
     internal FontFamily(Real.FontFamily family, byte[] bytes)
     {
         _family = family;
-        using HarfBuzz.Blob blob = HarfBuzz.Blob.FromStream(new MemoryStream(bytes));
-        _face = new HarfBuzz.Face(blob, 0);
+        // HarfBuzz copies the bytes (Duplicate), so it never reads a managed array the GC may move.
+        unsafe
+        {
+            fixed (byte* data = bytes)
+            {
+                using var blob = new HarfBuzz.Blob((IntPtr)data, bytes.Length, HarfBuzz.MemoryMode.Duplicate);
+                _face = new HarfBuzz.Face(blob, 0);
+            }
+        }
+
         // The default scale is the face's units per em, so advances come out in design units.
         _font = new HarfBuzz.Font(_face);
     }
