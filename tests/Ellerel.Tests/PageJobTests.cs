@@ -65,9 +65,10 @@ public class PageJobTests
     }
 
     [Fact]
-    public void LongTable_RepeatsItsHeaderRowOnEveryPdfPage()
+    public void LongTable_RepeatsItsHeaderRowOnEveryPage_AndStaysApartFromTheTableBefore()
     {
         var document = Document.Create(d => d.PageSize(PageSize.A5)
+            .Table(t => t.Columns(1).Header(r => r.Cell("Before")).Row(r => r.Cell("x")))
             .Table(t =>
             {
                 t.Columns(2).Header(r => r.Cell("Name").Cell("Value"));
@@ -76,12 +77,18 @@ public class PageJobTests
 
         using var pdf = Pdf(document);
         Assert.True(pdf.NumberOfPages > 2);
-        foreach (var page in pdf.GetPages())
+        foreach (var page in pdf.GetPages().Skip(1))
         {
             var top = page.GetWords().Max(w => w.Letters[0].StartBaseLine.Y);
             Assert.Equal(top, Word(page, "Name").Letters[0].StartBaseLine.Y);
         }
         Assert.Equal(120, pdf.GetPages().Sum(p => p.GetWords().Count(w => w.Text.StartsWith("row"))));
+
+        using var docx = Docx(document);
+        var tables = docx.MainDocumentPart!.Document!.Body!.Elements<DocumentFormat.OpenXml.Wordprocessing.Table>().ToList();
+        Assert.Equal(2, tables.Count);
+        Assert.IsType<DocumentFormat.OpenXml.Wordprocessing.Paragraph>(tables[1].PreviousSibling());
+        Assert.Equal("Name", tables[1].Elements<TableRow>().First(r => r.TableRowProperties?.GetFirstChild<TableHeader>() is not null).InnerText[..4]);
     }
 
     [Fact]

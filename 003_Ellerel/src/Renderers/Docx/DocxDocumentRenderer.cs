@@ -304,6 +304,10 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
             // A heading paragraph's own elements are collected into a
             // separate list so the outline markers wrap exactly them.
             var group = new List<OpenXmlElement>();
+            // Word and LibreOffice join two tables that touch into one, so an empty paragraph
+            // keeps a table apart from the table before it.
+            if (child.SourceElement is Ellerel.Core.Table or DocRow && body.LastChild is DocumentFormat.OpenXml.Wordprocessing.Table)
+                body.Append(new DocumentFormat.OpenXml.Wordprocessing.Paragraph());
             // Only the first paragraph built from a heading gets the outline level. The rest are
             // grouped with it so the outline wrapper covers all of them.
             if (child.SourceElement is Ellerel.Core.Paragraph)
