@@ -248,7 +248,7 @@ public class PageJobTests
             .Paragraph(p => p.Text("One")).PageBreak().Paragraph(p => p.Text("Two")));
 
         var bytes = document.Render(OutputFormat.PDF);
-        var opacity = float.Parse(Regex.Match(Latin1(bytes), @"/ExtGState /ca ([0-9.]+)|/Type /ExtGState /ca ([0-9.]+)").Groups.Values.Skip(1).First(g => g.Success).Value, System.Globalization.CultureInfo.InvariantCulture);
+        var opacity = float.Parse(Regex.Match(Latin1(bytes), @"/Type /ExtGState /ca ([0-9.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
         Assert.Equal(0.4, opacity, 0.005);
         using (var pdf = UglyToad.PdfPig.PdfDocument.Open(bytes))
         {
@@ -299,11 +299,12 @@ public class PageJobTests
         using (var docx = Docx(colour))
             Assert.All(docx.MainDocumentPart!.HeaderParts, h => Assert.Contains("fillcolor=\"#FFEEDD\"", h.Header!.OuterXml));
         Assert.Contains("background:#FFEEDD", Html(colour));
-        Assert.Contains("<x:fgColor rgb=\"FFFFEEDD\" />", Xlsx(colour).WorkbookPart!.WorkbookStylesPart!.Stylesheet!.OuterXml);
+        using (var xlsx = Xlsx(colour))
+            Assert.Contains("<x:fgColor rgb=\"FFFFEEDD\" />", xlsx.WorkbookPart!.WorkbookStylesPart!.Stylesheet!.OuterXml);
 
         var gradient = BackgroundDocument(b => b.LinearGradient(90, "#FFFFFF", "#0000FF"));
         var bytes = Latin1(gradient.Render(OutputFormat.PDF));
-        Assert.Equal(2, Regex.Matches(bytes, @"/Shading /Sh\w*|/Sh\w+ sh").Count(m => m.Value.EndsWith(" sh")));
+        Assert.Equal(2, Regex.Matches(bytes, @"/Sh\w+ sh").Count);
         using (var docx = Docx(gradient))
             Assert.All(docx.MainDocumentPart!.HeaderParts, h => Assert.Contains("type=\"gradient\"", h.Header!.OuterXml));
         Assert.Contains("linear-gradient(", Html(gradient));

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Ellerel.Core;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Filters;
@@ -34,9 +35,9 @@ public class PdfOptionsTests
     {
         var text = Encoding.Latin1.GetString(pdf);
         var xref = text[text.LastIndexOf("\nxref", StringComparison.Ordinal)..text.LastIndexOf("trailer", StringComparison.Ordinal)];
-        Assert.Single(System.Text.RegularExpressions.Regex.Matches(xref, @"\d{10} \d{5} f"));
-        var size = int.Parse(System.Text.RegularExpressions.Regex.Match(text[text.LastIndexOf("trailer", StringComparison.Ordinal)..], @"/Size (\d+)").Groups[1].Value);
-        Assert.Equal(size - 1, System.Text.RegularExpressions.Regex.Matches(xref, @"\d{10} \d{5} n").Count);
+        Assert.Single(Regex.Matches(xref, @"\d{10} \d{5} f"));
+        var size = int.Parse(Regex.Match(text[text.LastIndexOf("trailer", StringComparison.Ordinal)..], @"/Size (\d+)").Groups[1].Value);
+        Assert.Equal(size - 1, Regex.Matches(xref, @"\d{10} \d{5} n").Count);
     }
 
     [Theory]
@@ -87,11 +88,11 @@ public class PdfOptionsTests
         }
 
         var text = Encoding.Latin1.GetString(bytes);
-        var encrypt = System.Text.RegularExpressions.Regex.Match(text, @"/Filter /Standard[^%]*?endobj").Value;
+        var encrypt = Regex.Match(text, @"/Filter /Standard[^%]*?endobj").Value;
         Assert.Contains("/V 5", encrypt);
         Assert.Contains("/R 6", encrypt);
         Assert.Contains("/CFM /AESV3", encrypt);
-        var permissions = int.Parse(System.Text.RegularExpressions.Regex.Match(encrypt, @"/P (-?\d+)").Groups[1].Value);
+        var permissions = int.Parse(Regex.Match(encrypt, @"/P (-?\d+)").Groups[1].Value);
         Assert.Equal(4 | 16, permissions & 0b1111_0011_1100);
     }
 
