@@ -164,13 +164,13 @@ public static class PdfRasterizer
 
         // The bitmap is cut to whole pixels; the render size below is rounded up,
         // so the page keeps its scale and PDFium clips the overhang.
-        float pixelsPerPoint = dpi / POINTS_PER_INCH;
-        // For example, a 612×792 pt page at 300 dpi is 2550×3300 px.
-        float widthPx = (float)widthPt * pixelsPerPoint;
-        float heightPx = (float)heightPt * pixelsPerPoint;
+        // Multiplying before dividing keeps an exact product exact: a 612×792 pt page at 300 dpi
+        // is 2550×3300 px.
+        double widthPx = widthPt * dpi / POINTS_PER_INCH;
+        double heightPx = heightPt * dpi / POINTS_PER_INCH;
         // The width is capped at int.MaxValue / 4 because the stride is width × 4 and must still
         // fit in an int.
-        if (!float.IsFinite(widthPx) || !float.IsFinite(heightPx)
+        if (!double.IsFinite(widthPx) || !double.IsFinite(heightPx)
             || widthPx >= int.MaxValue / 4 || heightPx >= int.MaxValue)
         {
             throw new InvalidOperationException(

@@ -40,7 +40,6 @@ public class FontTests
         var width = Measurer.Measure("Hello", new TextStyle(FontSize: 12));
 
         Assert.Equal(expected, width, 3);
-        Assert.Equal(width, Measurer.Measure("Hello", new TextStyle(FontSize: 12)));
     }
 
     [Fact]

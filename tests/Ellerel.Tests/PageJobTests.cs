@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Ellerel.Core;
 using UglyToad.PdfPig.Tokens;
@@ -171,13 +172,19 @@ public class PageJobTests
         Assert.Contains("<x:oddFooter>&amp;LPage &amp;P of &amp;N</x:oddFooter>", sheet);
         Assert.Contains("<x:oddHeader>&amp;LMade 2024-05-06</x:oddHeader>", sheet);
         Assert.Contains("<x:firstHeader>&amp;LCover header</x:firstHeader>", sheet);
+
+        // A first-page header alone keeps the running footer on page one.
+        using var coverOnly = Docx(Document.Create(d => d.PageSize(PageSize.A5).FirstPageHeader(h => h.Text("Cover"))
+            .Footer(f => f.Text("Running footer")).Paragraph(p => p.Text("One"))));
+        var firstFooter = coverOnly.MainDocumentPart!.Document!.Body!.Descendants<FooterReference>().Single(r => r.Type! == HeaderFooterValues.First);
+        Assert.Equal("Running footer", ((FooterPart)coverOnly.MainDocumentPart.GetPartById(firstFooter.Id!)).Footer!.InnerText);
     }
 
     [Fact]
     public void Band_HoldsATableARowAndAnImage()
     {
         var document = Document.Create(d => d.PageSize(PageSize.A5)
-            .Header(h => h.Table(t => t.Columns(2).Row(r => r.Cell("T1").Cell("T2")))
+            .Header(h => h.Table(t => t.Columns(2).Row(r => r.Cell("T1").Cell("T2"))).List(l => l.Item("alpha").Item("beta"))
                 .Row(r => r.FixedItem(60, p => p.Text("R1")).RelativeItem(p => p.Text("R2")))
                 .Image(Images.Png(), width: 30))
             .Paragraph(p => p.Text("One")).PageBreak().Paragraph(p => p.Text("Two")));
@@ -195,6 +202,7 @@ public class PageJobTests
         var header = Assert.Single(docx.MainDocumentPart!.HeaderParts);
         Assert.Equal(2, header.Header!.Elements<DocumentFormat.OpenXml.Wordprocessing.Table>().Count());
         Assert.Single(header.ImageParts);
+        Assert.Contains("alphabeta", header.Header.InnerText);
     }
 
     [Fact]

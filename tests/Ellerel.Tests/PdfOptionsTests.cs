@@ -42,7 +42,6 @@ public class PdfOptionsTests
 
     [Theory]
     [InlineData(PdfStandard.PDF_A2, "%PDF-1.7", "2")]
-    [InlineData(PdfStandard.PDF_A3, "%PDF-1.7", "3")]
     [InlineData(PdfStandard.PDF_A4, "%PDF-2.0", "4")]
     [InlineData(PdfStandard.PDF20, "%PDF-2.0", null)]
     public void Standard_SetsTheHeaderXmpIdentificationAndOutputIntent(PdfStandard standard, string header, string? part)

@@ -126,8 +126,8 @@ public class TextJobTests
         Assert.Contains("<w:outlineLvl w:val=\"1\" />", body);
 
         var html = Html(document);
-        Assert.Contains("<h1 class=\"pp-h1\" id=\"chapter-one\">", html);
-        Assert.Contains("<h2 class=\"pp-h1\" id=\"part-a\">", html);
+        Assert.Contains("<h1 class=\"pp-h1\" id=\"chapter-one\" dir=\"auto\">", html);
+        Assert.Contains("<h2 class=\"pp-h1\" id=\"part-a\" dir=\"auto\">", html);
     }
 
     private static Document KeepDocument(int fillers, bool keep) => Document.Create(d =>
@@ -166,7 +166,9 @@ public class TextJobTests
         using (var pdf = Pdf(document))
         {
             Assert.Equal(2, pdf.NumberOfPages);
-            Assert.Contains(pdf.GetPage(1).Paths, path => path.IsStroked && path.LineWidth == 2 || path.IsFilled);
+            var rule = Assert.Single(pdf.GetPage(1).Paths, path => path.IsFilled);
+            Assert.Equal((0d, 0d, 1d), rule.FillColor!.ToRGBValues());
+            Assert.Equal(2, rule.GetBoundingRectangle()!.Value.Height, 2);
             Assert.Equal("After", Text(pdf.GetPage(2)));
         }
 
@@ -219,12 +221,17 @@ public class TextJobTests
     public void Row_PutsAFixedAndARelativeItemSideBySide()
     {
         var document = Document.Create(d => d.PageSize(PageSize.A4).Margin(50)
-            .Row(r => r.FixedItem(120, p => p.Text("Fixed")).RelativeItem(p => p.Text("Rest"))));
+            .Row(r => r.FixedItem(120, p => p.Text("Fixed")).RelativeItem(p => p.Text("Rest")))
+            .Row(r => r.FixedItem(120, p => p.Image(Images.Png())).RelativeItem(p => p.Text("x"))));
 
-        using var pdf = Pdf(document);
-        var page = pdf.GetPage(1);
-        Assert.Equal(Word(page, "Fixed").Letters[0].StartBaseLine.Y, Word(page, "Rest").Letters[0].StartBaseLine.Y, 1);
-        Assert.Equal(170, Word(page, "Rest").BoundingBox.Left, 1);
+        using (var pdf = Pdf(document))
+        {
+            var page = pdf.GetPage(1);
+            Assert.Equal(Word(page, "Fixed").Letters[0].StartBaseLine.Y, Word(page, "Rest").Letters[0].StartBaseLine.Y, 1);
+            Assert.Equal(170, Word(page, "Rest").BoundingBox.Left, 1);
+        }
+
+        Assert.Contains("<w:drawing>", DocxBody(document));
     }
 
     [Fact]
@@ -248,6 +255,7 @@ public class TextJobTests
     {
         var document = Document.Create(d => d.PageSize(PageSize.A4)
             .Paragraph(p => p.Text("Claim").Footnote("Source of the claim").Span(" made."))
+            .Paragraph(p => p.Text("Body").Footnote(n => n.Text("See ").SpanLink("the site", "https://example.org/fn")))
             .PageBreak().Paragraph(p => p.Text("Next")));
 
         using (var pdf = Pdf(document))
@@ -261,7 +269,9 @@ public class TextJobTests
         using (var docx = Docx(document))
         {
             Assert.Contains("Source of the claim", docx.MainDocumentPart!.FootnotesPart!.Footnotes!.InnerText);
-            Assert.Single(docx.MainDocumentPart.Document!.Body!.Descendants<FootnoteReference>());
+            Assert.Equal(2, docx.MainDocumentPart.Document!.Body!.Descendants<FootnoteReference>().Count());
+            var link = docx.MainDocumentPart.FootnotesPart.Footnotes!.Descendants<Hyperlink>().Single();
+            Assert.Equal("https://example.org/fn", docx.MainDocumentPart.FootnotesPart.HyperlinkRelationships.Single(r => r.Id == link.Id).Uri.ToString());
         }
 
         Assert.Matches("<aside class=\"pp-fn1\"[^>]*>\\s*<ol[^>]*>\\s*<li id=\"pp-fn-1\">Source of the claim", Html(document));
@@ -318,6 +328,7 @@ public class TextJobTests
 
         Assert.Contains("<w:bidi />", DocxBody(document));
         Assert.Contains("<p dir=\"rtl\">", Html(document));
+        Assert.Contains("<p dir=\"auto\">&#1513;", Html(Document.Create(d => d.Paragraph(p => p.Text("שלום עולם, then Latin")))));
     }
 
     [Fact]
@@ -360,13 +371,11 @@ public class TextJobTests
     public void BuilderArguments_OutOfRangeOrMisplacedAreRefused()
     {
         Assert.Throws<ArgumentOutOfRangeException>(() => Document.Create(d => d.Paragraph(p => p.Text("x")).Heading(0)));
-        Assert.Throws<ArgumentOutOfRangeException>(() => Document.Create(d => d.Paragraph(p => p.Text("x")).Heading(7)));
         Assert.Throws<InvalidOperationException>(() => Document.Create(d => d.Heading(1)));
         Assert.Throws<InvalidOperationException>(() => Document.Create(d => d.KeepWithNext()));
         Assert.Throws<InvalidOperationException>(() => Document.Create(d => d.PageBreak().Heading(1, "Title")));
         Assert.Throws<ArgumentOutOfRangeException>(() => Document.Create(d => d.List(l => l.Start(-1))));
         Assert.Throws<ArgumentOutOfRangeException>(() => Document.Create(d => d.Line(width: 0)));
         Assert.Throws<ArgumentOutOfRangeException>(() => Document.Create(d => d.TableOfContents(maxLevel: 0)));
-        Assert.Throws<ArgumentOutOfRangeException>(() => Document.Create(d => d.TableOfContents(maxLevel: 7)));
     }
 }

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
@@ -58,6 +59,8 @@ public class CompanionAppTests
 
         Assert.Equal(3, pages.Count);
         Assert.All(pages, png => Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], png[..4]));
+        var page = Assert.Single(PdfRasterizer.RasterizePagesToPng(TestSupport.Pdf("One")));
+        Assert.Equal((2550, 3300), (BinaryPrimitives.ReadInt32BigEndian(page.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(page.AsSpan(20))));
         Assert.Throws<InvalidOperationException>(() => PdfRasterizer.RasterizePagesToPng("not a pdf"u8.ToArray()));
     }
 
@@ -75,5 +78,6 @@ public class CompanionAppTests
         window.CloseTabCommand.Execute(last);
         Assert.Same(first, window.SelectedTab);
         Assert.Single(window.Tabs);
+        Assert.StartsWith("1 document(s) open", window.Status);
     }
 }

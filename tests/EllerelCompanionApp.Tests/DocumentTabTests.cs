@@ -1,7 +1,13 @@
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Ellerel.Companion.App.Services;
 using Ellerel.Companion.App.ViewModels;
+using Ellerel.Companion.App.Views;
 
 namespace Ellerel.Companion.App.Tests;
 
@@ -104,7 +110,23 @@ public class DocumentTabTests
             "PAPY201 Text overflows its container: Lost"], tab.Issues.Select(issue => issue.DisplayText));
         Assert.Equal("🔺 2", tab.IssuesSummary);
 
-        tab.SelectIssue(tab.Issues[0]);
+        // Picked in the tab's issue list, and picked again after a click in the tree.
+        var window = new Window { Content = new DocumentTabView { DataContext = tab }, Width = 1000, Height = 700 };
+        window.Show();
+        tab.IsIssuesPanelOpen = true;
+        Dispatcher.UIThread.RunJobs();
+        void Click(Control control)
+        {
+            var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, 8), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+        }
+        var issueRow = window.GetVisualDescendants().OfType<ListBoxItem>().First();
+        Click(issueRow);
+        Assert.Same(table.Children[0], tab.SelectedNode);
+        Click(window.GetVisualDescendants().OfType<TreeViewItem>().First());
+        Assert.Same(root, tab.SelectedNode);
+        Click(issueRow);
         Assert.Same(table.Children[0], tab.SelectedNode);
     }
 
@@ -134,11 +156,19 @@ public class DocumentTabTests
     {
         var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/editor"));
         var log = Path.GetTempFileName();
-        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
         Environment.SetEnvironmentVariable("EDITOR_STUB_LOG", log);
         var tab = Tab("/src/Report.cs");
 
-        tab.OpenInEditor(tab.RootNodes[0].Children[0], EditorKind.VS_CODE);
+        try
+        {
+            tab.OpenInEditor(tab.RootNodes[0].Children[0], EditorKind.VS_CODE);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
 
         Assert.Equal("Opened Report.cs:20 in VS Code.", tab.Status);
         TestSupport.WaitFor(() => File.ReadAllText(log).Length > 0);

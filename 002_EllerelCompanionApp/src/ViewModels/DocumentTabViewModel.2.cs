@@ -97,6 +97,7 @@ internal sealed partial class MainWindowViewModel : ObservableObject
             return;
         Tabs.RemoveAt(index);
         tab.Dispose();
+        Status = $"{Tabs.Count} document(s) open - Ctrl/Cmd+Click an element to jump to its source.";
         // Selection moves to the tab now at the same index, or the new last one when the closed
         // tab was last; e.g. closing index 2 of 3 selects index 1.
         if (ReferenceEquals(SelectedTab, tab))

@@ -95,7 +95,7 @@ internal sealed partial class DocumentTabView : UserControl
         e.Pointer.Capture(null);
     }
 
-    private void OnIssueSelected(object? sender, SelectionChangedEventArgs e)
+    private void OnIssueSelected(object? sender, RoutedEventArgs e)
     {
         if (ViewModel is { } tab && (sender as ListBox)?.SelectedItem is IssueViewModel issue) tab.SelectIssue(issue);
     }

@@ -59,10 +59,18 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
             var notes = FootnoteCollector.ByGroup([.. roots.Select(TopLevelElements)]).SelectMany(group => group).ToList();
             var footnoteNumbers = NumbersOf(notes);
             if (notes.Count > 0)
-                mainPart.AddNewPart<FootnotesPart>($"rId{nextRelId++}").Footnotes = DocxFootnoteBuilder.Build(notes, hyperlinkRelIds);
+            {
+                // Links in the notes are relationships of the footnotes part.
+                var footnotesPart = mainPart.AddNewPart<FootnotesPart>($"rId{nextRelId++}");
+                var noteRelIds = notes.SelectMany(entry => entry.Note.Content.Children.OfType<TextLink>()).Select(link => link.Url).Distinct()
+                    .ToDictionary(url => url, url => footnotesPart.AddHyperlinkRelationship(new Uri(url, UriKind.RelativeOrAbsolute), true).Id);
+                footnotesPart.Footnotes = DocxFootnoteBuilder.Build(notes, noteRelIds);
+            }
 
+            // The lists of the header and footer bands are numbered with the body's.
             var listNumIds = new Dictionary<LayoutBox, int>();
-            foreach (var child in roots.SelectMany(root => root.Children).Where(child => child.SourceElement is DocList))
+            foreach (var child in roots.SelectMany(root => ((LayoutBox?[])[root, root.Pages?.HeaderBox, root.Pages?.FooterBox, root.Pages?.FirstPageHeaderBox, root.Pages?.FirstPageFooterBox]).OfType<LayoutBox>())
+                         .SelectMany(box => box.Children).Where(child => child.SourceElement is DocList))
                 listNumIds[child] = listNumIds.Count + 1;
             if (listNumIds.Count > 0)
                 mainPart.AddNewPart<NumberingDefinitionsPart>($"rId{nextRelId++}").Numbering = DocxListBuilder.BuildNumbering(listNumIds);
@@ -75,7 +83,7 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
             var headingOrdinal = 0;
             for (var i = 0; i < roots.Count; i++)
             {
-                var refs = AddBands(mainPart, roots[i], ref nextRelId, ref imageIndex, footnoteNumbers, renderDate);
+                var refs = AddBands(mainPart, roots[i], ref nextRelId, ref imageIndex, listNumIds, footnoteNumbers, renderDate);
                 AppendBlocks(body, roots[i], imageRefs, listNumIds, hyperlinkRelIds, footnoteNumbers, renderDate, ref headingOrdinal);
                 var sectionProperties = BuildSectionProperties(roots[i].Pages, refs.HeaderRelId, refs.FooterRelId, refs.FirstHeaderRelId, refs.FirstFooterRelId);
                 // Every section but the last ends in a paragraph that carries its properties; the
@@ -95,7 +103,7 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
     /// watermark and the page background, which Word draws from the header.
     /// </summary>
     private SectionPartRefs AddBands(MainDocumentPart mainPart, LayoutBox root, ref int nextRelId, ref int imageIndex,
-        IReadOnlyDictionary<IElement, int> footnoteNumbers, DateTimeOffset renderDate)
+        IReadOnlyDictionary<LayoutBox, int> listNumIds, IReadOnlyDictionary<IElement, int> footnoteNumbers, DateTimeOffset renderDate)
     {
         if (root.Pages is not { } pages) return new SectionPartRefs(null, null, null, null);
         var paintsPage = _watermark is not null || root.Background is { IsEmpty: false };
@@ -124,7 +132,7 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
 
             var blocks = new Body();
             var headingOrdinal = 0;
-            AppendBlocks(blocks, plan.Box, imageRefs, new Dictionary<LayoutBox, int>(), hyperlinkRelIds, footnoteNumbers, renderDate, ref headingOrdinal);
+            AppendBlocks(blocks, plan.Box, imageRefs, listNumIds, hyperlinkRelIds, footnoteNumbers, renderDate, ref headingOrdinal);
             List<OpenXmlElement> content = [.. blocks.ChildElements.Select(child => child.CloneNode(true))];
             if (plan.HeaderPart is { } headerPart)
             {
@@ -139,11 +147,14 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
             return plan.RelId;
         }
 
+        // A distinct first page takes the running band where the section has only one first-page
+        // band, as the PDF shows it.
+        var hasFirst = pages.FirstPageHeaderBox is not null || pages.FirstPageFooterBox is not null;
         return new SectionPartRefs(
             Band(pages.HeaderBox, true, paintsPage, ref nextRelId, ref imageIndex),
             Band(pages.FooterBox, false, false, ref nextRelId, ref imageIndex),
-            Band(pages.FirstPageHeaderBox, true, paintsPage && pages.FirstPageFooterBox is not null, ref nextRelId, ref imageIndex),
-            Band(pages.FirstPageFooterBox, false, false, ref nextRelId, ref imageIndex));
+            Band(pages.FirstPageHeaderBox ?? (hasFirst ? pages.HeaderBox : null), true, paintsPage && hasFirst, ref nextRelId, ref imageIndex),
+            Band(pages.FirstPageFooterBox ?? (hasFirst ? pages.FooterBox : null), false, false, ref nextRelId, ref imageIndex));
     }
 
     // Registers the image relationship on the header part first, then

@@ -72,7 +72,7 @@ internal static class DocxTableBuilder
                     Type = TableWidthUnitValues.Dxa
                 }
             });
-            var paragraphs = DocxParagraphBuilder.BuildParagraphs(cellBox, hyperlinkRelIds, renderDate);
+            var paragraphs = DocxParagraphBuilder.BuildParagraphs(cellBox, hyperlinkRelIds, renderDate, imageRefs);
             // An empty cell still gets one paragraph, because a cell needs at least one.
             if (paragraphs.Count == 0)
             {

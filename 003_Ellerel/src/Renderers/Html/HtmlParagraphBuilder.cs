@@ -40,13 +40,13 @@ internal static class HtmlParagraphBuilder
             var merged = isHeading
                 ? string.Join(' ', new[] { styles.GetHeadingResetClass(), cls }.Where(c => c is not null))
                 : cls;
-            // With no direction set, dir is left out and the browser's own direction detection
-            // applies.
+            // With no direction set (AUTO), dir="auto" lets the browser take the direction from
+            // the text, as the layout does per paragraph.
             var dir = source.Style?.Direction switch
             {
                 TextDirection.LEFT_TO_RIGHT => "ltr",
                 TextDirection.RIGHT_TO_LEFT => "rtl",
-                _ => null,
+                _ => "auto",
             };
 
             w.Open(tag, ("class", merged), ("id", isHeading ? headingId : null), ("dir", dir));
