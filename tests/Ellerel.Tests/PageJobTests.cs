@@ -138,6 +138,7 @@ public class PageJobTests
         .FirstPageFooter(f => f.Text("Cover footer"))
         .Paragraph(p => p.Text("Body says ").PageNumber().Span(" of ").TotalPages())
         .PageBreak().Paragraph(p => p.Text("Middle"))
+        .Table(t => t.Columns(1).Row(r => r.Cell(n => n.Columns(1).Row(i => i.Cell(p => p.Text("Nested ").RenderDate("yyyy-MM-dd"))))))
         .PageBreak().Paragraph(p => p.Text("Last")));
 
     [Fact]
@@ -166,6 +167,7 @@ public class PageJobTests
             Assert.Contains(" NUMPAGES ", footers);
             Assert.Contains(" NUMPAGES ", docx.MainDocumentPart.Document!.Body!.OuterXml);
             Assert.NotNull(docx.MainDocumentPart.Document.Body.Descendants<TitlePage>().SingleOrDefault());
+            Assert.Contains("Nested 2024-05-06", docx.MainDocumentPart.Document.Body.InnerText);
         }
 
         var sheet = XlsxSheet(document);

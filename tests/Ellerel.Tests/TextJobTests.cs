@@ -256,7 +256,10 @@ public class TextJobTests
         var document = Document.Create(d => d.PageSize(PageSize.A4)
             .Paragraph(p => p.Text("Claim").Footnote("Source of the claim").Span(" made."))
             .Paragraph(p => p.Text("Body").Footnote(n => n.Text("See ").SpanLink("the site", "https://example.org/fn")))
-            .PageBreak().Paragraph(p => p.Text("Next")));
+            .PageBreak().Paragraph(p => p.Text("Next"))
+            .Table(t => t.Columns(2).Row(r => r.Cell(p => p.Text("Cell").Footnote("In a cell")).Cell("x")))
+            .List(l => l.Item(p => p.Text("Item").Footnote("In an item")))
+            .Row(r => r.FixedItem(100, p => p.Text("Item").Footnote("In a row item")).RelativeItem(p => p.Text("y"))));
 
         using (var pdf = Pdf(document))
         {
@@ -269,7 +272,7 @@ public class TextJobTests
         using (var docx = Docx(document))
         {
             Assert.Contains("Source of the claim", docx.MainDocumentPart!.FootnotesPart!.Footnotes!.InnerText);
-            Assert.Equal(2, docx.MainDocumentPart.Document!.Body!.Descendants<FootnoteReference>().Count());
+            Assert.Equal([1, 2, 3, 4, 5], docx.MainDocumentPart.Document!.Body!.Descendants<FootnoteReference>().Select(r => r.Id!.Value));
             var link = docx.MainDocumentPart.FootnotesPart.Footnotes!.Descendants<Hyperlink>().Single();
             Assert.Equal("https://example.org/fn", docx.MainDocumentPart.FootnotesPart.HyperlinkRelationships.Single(r => r.Id == link.Id).Uri.ToString());
         }

@@ -347,7 +347,7 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
             }
             else if (child.SourceElement is DocList && listNumIds.TryGetValue(child, out var numId))
             {
-                var paragraphs = DocxListBuilder.BuildListParagraphs(child, numId, hyperlinkRelIds, imageRefs, 0, renderDate);
+                var paragraphs = DocxListBuilder.BuildListParagraphs(child, numId, hyperlinkRelIds, imageRefs, 0, renderDate, footnoteNumbers);
                 if (keep is not null) DocxKeepMarkup.ApplyToParagraphSequence(paragraphs, keep);
                 body.Append(paragraphs);
             }
@@ -359,7 +359,7 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
             }
             else if (child.SourceElement is DocRow)
             {
-                var table = DocxTableBuilder.BuildDocRowTable(child, hyperlinkRelIds, imageRefs, renderDate);
+                var table = DocxTableBuilder.BuildDocRowTable(child, hyperlinkRelIds, imageRefs, renderDate, footnoteNumbers);
                 if (keep is not null) DocxKeepMarkup.ApplyToTable(table, keep);
                 body.Append(table);
             }
@@ -367,7 +367,7 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
                 body.Append(DocxTocBuilder.Build(toc));
             else
             {
-                var table = DocxTableBuilder.Build(child, hyperlinkRelIds, imageRefs, renderDate);
+                var table = DocxTableBuilder.Build(child, hyperlinkRelIds, imageRefs, renderDate, footnoteNumbers);
                 if (keep is not null) DocxKeepMarkup.ApplyToTable(table, keep);
                 body.Append(table);
             }

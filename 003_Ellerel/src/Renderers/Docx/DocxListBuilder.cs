@@ -15,7 +15,8 @@ internal static class DocxListBuilder
         IReadOnlyDictionary<string, string>? hyperlinkRelIds = null,
         IReadOnlyDictionary<IElement, ImageRef>? imageRefs = null,
         int level = 0,
-        DateTimeOffset? renderDate = null)
+        DateTimeOffset? renderDate = null,
+        IReadOnlyDictionary<IElement, int>? footnoteNumbers = null)
     {
         var paragraphs = new List<Paragraph>();
 
@@ -31,13 +32,14 @@ internal static class DocxListBuilder
                 numberingId: numId,
                 renderDate: renderDate,
                 imageRefs: imageRefs,
-                numberingLevel: level));
+                numberingLevel: level,
+                footnoteNumbers: footnoteNumbers));
 
             // Only the first nested list of an item is emitted; it shares the parent's numId one
             // level deeper, so numbering continues within a single definition.
             var nested = itemBox.Children.FirstOrDefault(c => c.SourceElement is DocList);
             if (nested is not null)
-                paragraphs.AddRange(BuildListParagraphs(nested, numId, hyperlinkRelIds, imageRefs, level + 1, renderDate));
+                paragraphs.AddRange(BuildListParagraphs(nested, numId, hyperlinkRelIds, imageRefs, level + 1, renderDate, footnoteNumbers));
         }
 
         return paragraphs;

@@ -29,7 +29,8 @@ internal static class DocxTableBuilder
         LayoutBox tableBox,
         IReadOnlyDictionary<string, string>? hyperlinkRelIds = null,
         IReadOnlyDictionary<IElement, ImageRef>? imageRefs = null,
-        DateTimeOffset? renderDate = null)
+        DateTimeOffset? renderDate = null,
+        IReadOnlyDictionary<IElement, int>? footnoteNumbers = null)
     {
         // This list runs parallel to the row boxes by position. A child that is not a table row is
         // treated as a body row that repeats on every page.
@@ -39,7 +40,7 @@ internal static class DocxTableBuilder
                 : (RowKind.BODY, TableRowRepeat.EVERY_PAGE))
             .ToArray();
 
-        return BuildTable(CreateGrid(tableBox), rowInfo, hyperlinkRelIds, imageRefs, renderDate);
+        return BuildTable(CreateGrid(tableBox), rowInfo, hyperlinkRelIds, imageRefs, renderDate, footnoteNumbers);
     }
 
     /// <summary>
@@ -49,7 +50,8 @@ internal static class DocxTableBuilder
         LayoutBox rowBox,
         IReadOnlyDictionary<string, string>? hyperlinkRelIds,
         IReadOnlyDictionary<IElement, ImageRef>? imageRefs = null,
-        DateTimeOffset? renderDate = null)
+        DateTimeOffset? renderDate = null,
+        IReadOnlyDictionary<IElement, int>? footnoteNumbers = null)
     {
         var grid = new TableGrid();
         var row = new TableRow();
@@ -72,7 +74,7 @@ internal static class DocxTableBuilder
                     Type = TableWidthUnitValues.Dxa
                 }
             });
-            var paragraphs = DocxParagraphBuilder.BuildParagraphs(cellBox, hyperlinkRelIds, renderDate, imageRefs);
+            var paragraphs = DocxParagraphBuilder.BuildParagraphs(cellBox, hyperlinkRelIds, renderDate, imageRefs, footnoteNumbers);
             // An empty cell still gets one paragraph, because a cell needs at least one.
             if (paragraphs.Count == 0)
             {
@@ -193,7 +195,8 @@ internal static class DocxTableBuilder
         IReadOnlyList<(RowKind Kind, TableRowRepeat Repeat)> rowInfo,
         IReadOnlyDictionary<string, string>? hyperlinkRelIds = null,
         IReadOnlyDictionary<IElement, ImageRef>? imageRefs = null,
-        DateTimeOffset? renderDate = null)
+        DateTimeOffset? renderDate = null,
+        IReadOnlyDictionary<IElement, int>? footnoteNumbers = null)
     {
         var table = new Table(
             new TableProperties(),
@@ -205,7 +208,7 @@ internal static class DocxTableBuilder
             (RowKind kind, TableRowRepeat repeat) = row <= rowInfo.Count
                 ? rowInfo[row - 1]
                 : (RowKind.BODY, TableRowRepeat.EVERY_PAGE);
-            table.Append(BuildRow(grid, row, kind, repeat, hyperlinkRelIds, imageRefs, renderDate));
+            table.Append(BuildRow(grid, row, kind, repeat, hyperlinkRelIds, imageRefs, renderDate, footnoteNumbers));
         }
 
         return table;
@@ -231,7 +234,7 @@ internal static class DocxTableBuilder
     /// <summary>
     /// Builds a table row, including vertical-merge continuation cells.
     /// </summary>
-    private static TableRow BuildRow(DocxGrid grid, int row, RowKind kind, TableRowRepeat repeat, IReadOnlyDictionary<string, string>? hyperlinkRelIds = null, IReadOnlyDictionary<IElement, ImageRef>? imageRefs = null, DateTimeOffset? renderDate = null)
+    private static TableRow BuildRow(DocxGrid grid, int row, RowKind kind, TableRowRepeat repeat, IReadOnlyDictionary<string, string>? hyperlinkRelIds = null, IReadOnlyDictionary<IElement, ImageRef>? imageRefs = null, DateTimeOffset? renderDate = null, IReadOnlyDictionary<IElement, int>? footnoteNumbers = null)
     {
         var tableRow = new TableRow(
             BuildRowProperties(grid.Rows[row - 1].Size, kind, repeat));
@@ -255,7 +258,7 @@ internal static class DocxTableBuilder
             if (grid.TryGetCell(row, column, out DocxGridCell cell))
             {
                 var verticalMerge = cell.RowSpan > 1 ? DocxVerticalMerge.RESTART : DocxVerticalMerge.NONE;
-                tableRow.Append(BuildCell(grid, cell, cell.Value, verticalMerge, hyperlinkRelIds, imageRefs, renderDate));
+                tableRow.Append(BuildCell(grid, cell, cell.Value, verticalMerge, hyperlinkRelIds, imageRefs, renderDate, footnoteNumbers));
                 column += cell.ColumnSpan;
                 continue;
             }
@@ -304,7 +307,8 @@ internal static class DocxTableBuilder
         DocxVerticalMerge verticalMerge,
         IReadOnlyDictionary<string, string>? hyperlinkRelIds = null,
         IReadOnlyDictionary<IElement, ImageRef>? imageRefs = null,
-        DateTimeOffset? renderDate = null)
+        DateTimeOffset? renderDate = null,
+        IReadOnlyDictionary<IElement, int>? footnoteNumbers = null)
     {
         // Single plain text child: emit a simple formatted paragraph.
         if (cell.SourceElement is Ellerel.Core.TableCell { Content.Children.Count: 1 } t && t.Content.Children[0] is Ellerel.Core.Text && t.Content.Style is null && t.NestedTable is null)
@@ -330,7 +334,7 @@ internal static class DocxTableBuilder
             // table comes first.
             var paragraphs = cellElement.NestedTable is not null && paragraph.Children.Count == 0
                 ? new List<Paragraph>()
-                : DocxParagraphBuilder.BuildParagraphsFromModel(paragraph, hyperlinkRelIds, renderDate, imageRefs);
+                : DocxParagraphBuilder.BuildParagraphsFromModel(paragraph, hyperlinkRelIds, renderDate, imageRefs, footnoteNumbers);
             if (cellElement.Style?.HorizontalAlignment is { } cellAlignment)
             {
                 foreach (Paragraph docxParagraph in paragraphs)
@@ -362,7 +366,7 @@ internal static class DocxTableBuilder
                 LayoutBox? nestedBox = cell.Box?.Children.FirstOrDefault(c => c.SourceElement is Ellerel.Core.Table);
                 if (nestedBox is not null)
                 {
-                    tableCell.Append(Build(nestedBox, hyperlinkRelIds, imageRefs));
+                    tableCell.Append(Build(nestedBox, hyperlinkRelIds, imageRefs, renderDate, footnoteNumbers));
                     // WordprocessingML requires a cell to end with a paragraph, so a zero-spacing
                     // empty paragraph follows the nested table to keep its added height small.
                     var trailingParagraph = new Paragraph();
