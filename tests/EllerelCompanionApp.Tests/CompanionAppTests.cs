@@ -31,6 +31,9 @@ public class CompanionAppTests
         var otherVersion = await http.PostAsJsonAsync("/api/document", envelope with { Version = 3 }, CompanionJson.Options);
         var badJson = await http.PostAsync("/api/document", new StringContent("{not json", Encoding.UTF8, "application/json"));
         var unknown = await http.GetAsync("/api/other");
+        var fromPage = new HttpRequestMessage(HttpMethod.Post, "/api/document") { Content = JsonContent.Create(envelope, options: CompanionJson.Options) };
+        fromPage.Headers.Add("Origin", "https://example.com");
+        Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(fromPage)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, otherVersion.StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, badJson.StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);

@@ -66,6 +66,13 @@ internal sealed class DocumentServer : IDisposable
             }
             if (request.HttpMethod == "POST" && path == "/api/document")
             {
+                // Browsers add an Origin header to a page's posts; the library's client and curl
+                // send none, so a web page cannot push a document.
+                if (request.Headers["Origin"] is not null)
+                {
+                    response.StatusCode = 403;
+                    return;
+                }
                 DocumentEnvelope? document = await JsonSerializer.DeserializeAsync<DocumentEnvelope>(
                         request.InputStream, CompanionJson.Options)
                     .ConfigureAwait(false);
@@ -84,6 +91,10 @@ internal sealed class DocumentServer : IDisposable
         catch (Exception exception) when (exception is JsonException or IOException)
         {
             response.StatusCode = 400;
+        }
+        catch (Exception)
+        {
+            response.StatusCode = 500;
         }
         finally
         {
