@@ -155,6 +155,9 @@ public class TextJobTests
         var body = DocxBody(KeepDocument(fillers, keep: true));
         Assert.Contains("<w:keepNext />", body);
         Assert.Contains("<w:keepLines />", body);
+        // Only a list's last item keeps with the next block.
+        var list = DocxBody(Document.Create(d => d.List(l => l.Item("One").Item("Two")).KeepWithNext().Paragraph(p => p.Text("After"))));
+        Assert.Equal(2, list.Split("<w:keepNext />").Length);
     }
 
     [Fact]
@@ -327,6 +330,19 @@ public class TextJobTests
             Assert.Equal(545, words[^1].BoundingBox.Right, 1);
             Assert.Equal("ש", words[^1].Letters.MaxBy(l => l.GlyphRectangle.Left)!.Value);
             Assert.Equal("ם", words[0].Letters.MinBy(l => l.GlyphRectangle.Left)!.Value);
+        }
+
+        // Split words keep their level: a German tail stays right of the Hebrew word after it, and
+        // a Hebrew word's hyphen stands on its left.
+        var rtl = new ParagraphStyle(Direction: TextDirection.RIGHT_TO_LEFT);
+        var split = Document.Create(d => d.PageSize(PageSize.A4).Hyphenation("de")
+            .Table(t => t.Columns(c => c.FixedColumn(150).RelativeColumn()).Row(r => r.Cell(p => p.Style(rtl).Text("Donaudampfschifffahrtsgesellschaftskapitän שלום")).Cell("x")))
+            .Table(t => t.Columns(c => c.FixedColumn(60).RelativeColumn()).Row(r => r.Cell(p => p.Style(rtl).Text("שלוםשלום\u00ADעולםעולם")).Cell("x"))));
+        using (var pdf = Pdf(split))
+        {
+            var words = pdf.GetPage(1).GetWords().ToList();
+            Assert.True(words.Single(w => w.Text == "schaftskapitän").BoundingBox.Left > words.Single(w => w.Text == "םולש").BoundingBox.Right);
+            Assert.Contains(words, w => w.Text == "-םולשםולש");
         }
 
         Assert.Contains("<w:bidi />", DocxBody(document));

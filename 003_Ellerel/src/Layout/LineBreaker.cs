@@ -395,10 +395,9 @@ internal static class LineBreaker
         var splitAtom = cluster[split.AtomIndex];
         if (split.CharOffset > 0)
         {
-            // A mid-atom split re-creates the tail as a WORD atom with the default level 0, not
-            // the original atom's level.
+            // A mid-atom split re-creates the tail as a WORD atom with the original atom's level.
             var tail = splitAtom.Text[split.CharOffset..];
-            remainder = [new Atom(splitAtom.Run, tail, AtomKind.WORD), .. cluster.GetRange(split.AtomIndex + 1, cluster.Count - split.AtomIndex - 1)];
+            remainder = [new Atom(splitAtom.Run, tail, AtomKind.WORD, splitAtom.Level), .. cluster.GetRange(split.AtomIndex + 1, cluster.Count - split.AtomIndex - 1)];
         }
         else if (split.InsertHyphen)
         {
@@ -420,12 +419,12 @@ internal static class LineBreaker
             var splitAtom = cluster[candidate.AtomIndex];
             if (candidate.CharOffset > 0)
             {
-                result.Add(new Atom(splitAtom.Run, splitAtom.Text[..candidate.CharOffset], AtomKind.WORD));
+                result.Add(new Atom(splitAtom.Run, splitAtom.Text[..candidate.CharOffset], AtomKind.WORD, splitAtom.Level));
             }
             if (candidate.InsertHyphen)
             {
-                // The visible hyphen takes the run of the word it ends.
-                result.Add(new Atom((candidate.CharOffset > 0 ? splitAtom : LastWordBefore(cluster, candidate.AtomIndex)).Run, "-", AtomKind.WORD));
+                // The visible hyphen takes the run and level of the word it ends.
+                result.Add((candidate.CharOffset > 0 ? splitAtom : LastWordBefore(cluster, candidate.AtomIndex)) with { Text = "-", Kind = AtomKind.WORD });
             }
             return result;
         }

@@ -39,7 +39,7 @@ internal static class DocxKeepMarkup
       bool isLast = i == paragraphs.Count - 1;
       // Together chains every paragraph but the last to the next; the last links onward only when
       // WithNext is set.
-      Apply(paragraphs[i], keep.WithNext || (keep.Together && !isLast), keep.Together);
+      Apply(paragraphs[i], (keep.WithNext && isLast) || (keep.Together && !isLast), keep.Together);
     }
   }
 
