@@ -51,6 +51,12 @@ public class PageJobTests
             Assert.Contains("<w:tcBorders>", xml);
             Assert.Contains("<w:jc w:val=\"right\" />", xml);
         }
+        // The cells that continue a merge hold an empty paragraph, not the merged content again.
+        var merged = DocxBody(Document.Create(d => d.Table(t => t.Columns(3)
+            .Row(r => r.Cell(n => n.Columns(1).Row(i => i.Cell("in3")), rowSpan: 2).Cell(p => p.Text("tall").Span("er"), rowSpan: 2).Cell("x"))
+            .Row(r => r.Cell("y")))));
+        Assert.Equal(3, merged.Split("<w:vMerge /></w:tcPr><w:p />").Length);
+        Assert.Equal(2, merged.Split(">tall<").Length);
 
         var sheet = XlsxSheet(document);
         Assert.Matches("<x:mergeCell ref=\"A2:[B-D]2\" />", sheet);

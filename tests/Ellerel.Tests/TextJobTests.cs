@@ -251,6 +251,9 @@ public class TextJobTests
         var lines = pdf.GetPage(1).Text;
         Assert.Matches(@"Alpha\.{3,}1Beta\.{3,}2", lines);
         Assert.DoesNotMatch(@"Deeper\.", lines);
+        // An outline that starts deeper still lists the shallower headings after it.
+        var html = Html(Document.Create(d => d.TableOfContents().Paragraph(p => p.Text("Intro")).Heading(2).Paragraph(p => p.Text("Gamma")).Heading(1)));
+        Assert.Contains("<li><a href=\"#gamma\">Gamma</a></li>", html);
     }
 
     [Fact]

@@ -331,8 +331,8 @@ internal static class DocxTableBuilder
             }
 
             // A cell that has a nested table and no text gets no leading paragraphs, so the nested
-            // table comes first.
-            var paragraphs = cellElement.NestedTable is not null && paragraph.Children.Count == 0
+            // table comes first. A continuation cell carries none of the content either.
+            var paragraphs = (cellElement.NestedTable is not null && paragraph.Children.Count == 0) || verticalMerge == DocxVerticalMerge.CONTINUE
                 ? new List<Paragraph>()
                 : DocxParagraphBuilder.BuildParagraphsFromModel(paragraph, hyperlinkRelIds, renderDate, imageRefs, footnoteNumbers);
             if (cellElement.Style?.HorizontalAlignment is { } cellAlignment)
@@ -347,8 +347,8 @@ internal static class DocxTableBuilder
             }
 
             // Every cell needs at least one paragraph. A cell with a nested table instead gets its
-            // paragraph after the table.
-            if (paragraphs.Count == 0 && cellElement.NestedTable is null)
+            // paragraph after the table, unless it continues a merge and holds no table.
+            if (paragraphs.Count == 0 && (cellElement.NestedTable is null || verticalMerge == DocxVerticalMerge.CONTINUE))
             {
                 paragraphs.Add(new Paragraph());
             }

@@ -18,7 +18,9 @@ internal static class HtmlTocBuilder
 
         w.Open("nav", ("class", "pp-toc"), ("aria-label", "Table of contents"));
         w.Line();
-        WriteLevel(w, styles, toc, ctx, entries, 0, 0);
+        // A top-level list ends at a shallower entry, so the next list starts there.
+        for (var index = 0; index < entries.Count;)
+            index = WriteLevel(w, styles, toc, ctx, entries, index, 0);
         w.Close("nav");
         w.Line();
     }
