@@ -1,3 +1,4 @@
+using System.Net;
 using System.Runtime.CompilerServices;
 using Ellerel.Companion;
 using Ellerel.Companion.App.Services;
@@ -62,15 +63,27 @@ public class PreviewTests
     }
 
     [Fact]
-    public async Task NothingListening_SkipsThePreviewWithAWarning()
+    public async Task NothingOrAnotherProgramListening_SkipsThePreviewWithAWarning()
     {
         var error = new StringWriter();
         var previous = Console.Error;
         Console.SetError(error);
+        var port = TestSupport.FreePort();
+        using var other = new HttpListener();
+        other.Prefixes.Add($"http://127.0.0.1:{port}/");
+        other.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await other.GetContextAsync();
+            await context.Response.OutputStream.WriteAsync("not json"u8.ToArray());
+            context.Response.Close();
+        });
         try
         {
             await Document.Create(doc => doc.Paragraph(p => p.Text("x")))
                 .ShowInCompanionAsync(new CompanionOptions { Port = TestSupport.FreePort(), LaunchIfNotRunning = false });
+            await Document.Create(doc => doc.Paragraph(p => p.Text("x")))
+                .ShowInCompanionAsync(new CompanionOptions { Port = port, LaunchIfNotRunning = false });
         }
         finally
         {
@@ -78,5 +91,6 @@ public class PreviewTests
         }
 
         Assert.Contains("Preview skipped", error.ToString());
+        Assert.Contains($"port {port} is in use by another process", error.ToString());
     }
 }

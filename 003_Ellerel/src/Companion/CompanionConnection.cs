@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Ellerel.CompanionProtocol;
 
 namespace Ellerel.Companion;
@@ -47,8 +48,8 @@ internal static class CompanionConnection
 
         try
         {
-            // Cancellation is not caught here, so it reaches the caller, while HTTP failures
-            // become false.
+            // Caller cancellation is not caught here, so it reaches the caller, while HTTP failures
+            // and the client timeout become false.
             using var response = await Http.PostAsJsonAsync(new Uri(baseUri, "api/document"), envelope, CompanionJson.Options, cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
@@ -58,7 +59,7 @@ internal static class CompanionConnection
 
             return true;
         }
-        catch (HttpRequestException exception)
+        catch (Exception exception) when (exception is HttpRequestException || (exception is TaskCanceledException && !cancellationToken.IsCancellationRequested))
         {
             Warn("failed to push the document to the companion app: " + exception.Message);
             return false;
@@ -90,6 +91,12 @@ internal static class CompanionConnection
             // Tells a caller cancellation, which is rethrown, apart from the ping timeout, which
             // means not listening.
             cancellationToken.ThrowIfCancellationRequested();
+            return false;
+        }
+        catch (JsonException)
+        {
+            // A reply that is not JSON comes from another process too.
+            Warn($"port {baseUri.Port} is in use by another process; configure a different port via CompanionOptions.Port.");
             return false;
         }
     }
