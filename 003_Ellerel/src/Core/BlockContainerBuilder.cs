@@ -291,6 +291,9 @@ public abstract class BlockContainerBuilder<TSelf> where TSelf : BlockContainerB
 
         if (last is not Paragraph paragraph)
         {
+            // A page break or table of contents takes no heading at all, which Heading() reports.
+            if (last is Ellerel.Core.PageBreak or Ellerel.Core.TableOfContents)
+                return string.Empty;
             // Only a paragraph can supply its own title; for every other kind a null title is an
             // error.
             throw new ArgumentNullException(nameof(title),

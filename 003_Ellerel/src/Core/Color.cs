@@ -121,7 +121,7 @@ public readonly record struct Color(uint Hex)
 
     /// <summary>Parses the two hex digits starting at <paramref name="start"/> as one 8-bit value.</summary>
     private static byte ParseByte(ReadOnlySpan<char> span, int start) =>
-        byte.Parse(span.Slice(start, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+        byte.Parse(span.Slice(start, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
 
     /// <summary>Parses a single hex digit.</summary>
     private static byte ParseNibble(char digit) =>

@@ -37,6 +37,9 @@ internal static class HeadingTitle
             // never reaches the output.
             if (pendingSeparator)
             {
+                // A space and a character after 511 would pass the cap, so the title ends there.
+                if (builder.Length == MAX_LENGTH - 1)
+                    break;
                 builder.Append(' ');
                 pendingSeparator = false;
             }

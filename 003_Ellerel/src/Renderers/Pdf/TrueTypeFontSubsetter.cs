@@ -477,9 +477,11 @@ internal static class TrueTypeFontSubsetter
             uint adjustment = 0xB1B0AFBA - whole;
             WriteUInt32(output, headOffset + 8, adjustment);
 
-            // Patch the head table checksum to account for the adjustment bytes.
+            // The head table checksum counts checkSumAdjustment as 0, as the spec says, so the
+            // directory keeps the value the whole-file sum saw.
             var headWithAdj = new byte[headOriginal.Length];
             Array.Copy(output, headOffset, headWithAdj, 0, headOriginal.Length);
+            WriteUInt32(headWithAdj, 8, 0);
             int headDirIndex = Array.IndexOf(tags, "head");
             int headDirEntry = 12 + headDirIndex * 16;
             WriteUInt32(output, headDirEntry + 4, CalcTableChecksum(headWithAdj));
