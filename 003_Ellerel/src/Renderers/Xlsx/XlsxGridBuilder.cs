@@ -100,10 +100,22 @@ internal sealed class XlsxGridBuilder
          }
       }
 
-      // Images are anchored positioned elements, not grid data: an image in the
-      // body with no other cell content would otherwise leave the sheet empty.
-      bool hasImages = root.Children.Any(child =>
-         child.SourceElement is Image or VectorGraphic);
+      // Images are anchored positioned elements, not grid data: an image anywhere in the
+      // body, or in a band that stayed in the grid, with no other cell content would
+      // otherwise leave the sheet empty.
+      var imageBoxes = new List<LayoutBox>();
+      CollectImageBoxes(root, imageBoxes);
+      if (oddHeader is null && headerBox is not null)
+      {
+         CollectImageBoxes(headerBox, imageBoxes);
+      }
+
+      if (oddFooter is null && footerBox is not null)
+      {
+         CollectImageBoxes(footerBox, imageBoxes);
+      }
+
+      bool hasImages = imageBoxes.Count > 0;
 
       if (headerCells.Count == 0 && cells.Count == 0 && footerCells.Count == 0 && !hasImages)
       {
@@ -185,7 +197,7 @@ internal sealed class XlsxGridBuilder
       return new XlsxGrid(
          cells,
          _columnWidths,
-         headerRowCount + bodyRow + footerRows.Count,
+         Math.Max(1, headerRowCount + bodyRow + footerRows.Count),
          Math.Max(1, _xCoordinates.Count),
          _styles,
          _hyperlinks)
