@@ -56,7 +56,7 @@ public static class PdfRasterizer
     {
         // For example, 1.5 pixels per point gives 108 dpi. A tiny factor such as 0.001 rounds to 0
         // and is raised to 1, so the dpi range check below never throws for this caller.
-        int dpi = Math.Max(1, (int)Math.Round((POINTS_PER_INCH * pixelsPerPoint)));
+        int dpi = Math.Max(1, (int)Math.Round(POINTS_PER_INCH * pixelsPerPoint));
 
         var bitmaps = new List<Bitmap>();
         foreach (byte[] png in RasterizePagesToPng(pdfBytes, dpi, password))
@@ -233,8 +233,8 @@ public static class PdfRasterizer
                 page,
                 startX: 0,
                 startY: 0,
-                sizeX: (int)Math.Ceiling((double)widthPx),
-                sizeY: (int)Math.Ceiling((double)heightPx),
+                sizeX: (int)Math.Ceiling(widthPx),
+                sizeY: (int)Math.Ceiling(heightPx),
                 rotate: 0,
                 flags: 0);
         }
