@@ -60,7 +60,7 @@ internal sealed class DocumentServer : IDisposable
             var path = request.Url?.AbsolutePath ?? string.Empty;
             if (request.HttpMethod == "GET" && path == "/api/ping")
             {
-                await WriteJsonAsync(response, new PingResponse("ellerel-companion", 2))
+                await WriteJsonAsync(response, new PingResponse(CompanionProtocolInfo.APP_ID, CompanionProtocolInfo.VERSION))
                     .ConfigureAwait(false);
                 return;
             }
@@ -76,8 +76,8 @@ internal sealed class DocumentServer : IDisposable
                 DocumentEnvelope? document = await JsonSerializer.DeserializeAsync<DocumentEnvelope>(
                         request.InputStream, CompanionJson.Options)
                     .ConfigureAwait(false);
-                // Only protocol version 2 is accepted, the same number the ping reports.
-                if (document is null || document.Version != 2)
+                // Only this protocol version is accepted, the same number the ping reports.
+                if (document is null || document.Version != CompanionProtocolInfo.VERSION)
                 {
                     response.StatusCode = 400;
                     return;

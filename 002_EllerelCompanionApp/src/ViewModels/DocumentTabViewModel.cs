@@ -78,7 +78,7 @@ internal sealed partial class DocumentTabViewModel : ObservableObject, IDisposab
     public ObservableCollection<TreeNodeViewModel> RootNodes { get; } = new();
     public ObservableCollection<PageViewModel> Pages { get; } = new();
 
-    /// <summary>Element ids the tagging tool flagged as problems.</summary>
+    /// <summary>Element ids the layout issues name.</summary>
     private HashSet<int> _issueElementIds = new();
 
     public string Title { get; }
@@ -86,7 +86,7 @@ internal sealed partial class DocumentTabViewModel : ObservableObject, IDisposab
 
     public string TabLabel => $"{Title} · {ReceivedAt:HH:mm:ss}";
 
-    /// <summary>The tagging tool's issues for this document (empty when it found none).</summary>
+    /// <summary>The layout issues of this document (empty when it has none).</summary>
     public ObservableCollection<IssueViewModel> Issues { get; } = new();
 
     [ObservableProperty]
@@ -563,17 +563,16 @@ internal sealed partial class DocumentTabViewModel : ObservableObject, IDisposab
         }
     }
 
-    // -- Accessibility issues --------------------------------------------------------------------
+    // -- Layout issues ---------------------------------------------------------------------------
 
     /// <summary>Builds the issue list + per-element badges from the envelope's issues.</summary>
     private void LoadIssues(DocumentEnvelope envelope)
     {
         Issues.Clear();
 
-        var ids = new HashSet<int>();
         // A set, so an element with several issues is badged and outlined once.
-        foreach (var issue in envelope.Issues.Select(i => i.ElementId)) ids.Add(issue);
-        _issueElementIds = ids;
+        _issueElementIds = new HashSet<int>();
+        foreach (var elementId in envelope.Issues.Select(i => i.ElementId)) _issueElementIds.Add(elementId);
 
         foreach (var issue in envelope.Issues)
         {
