@@ -73,10 +73,10 @@ internal static class CompanionGeometry
             return new CompanionGeometryResult(hitboxes, [size], issues);
         }
 
-        var pageList2 = new List<PageDto>();
-        var issueList2 = new List<IssueDto>();
-        ComputeSection(fullLayout, pages, 0, hitboxes, pageList2, issueList2, resolveFinal);
-        return new CompanionGeometryResult(hitboxes, pageList2, issueList2);
+        var pageSizes = new List<PageDto>();
+        var layoutIssues = new List<IssueDto>();
+        ComputeSection(fullLayout, pages, 0, hitboxes, pageSizes, layoutIssues, resolveFinal);
+        return new CompanionGeometryResult(hitboxes, pageSizes, layoutIssues);
     }
 
     // Repaginates one section and collects its hitboxes, page sizes and

@@ -46,7 +46,7 @@ internal static class DocumentPreprocessor
             // With sections present, the document's own top-level elements are not restyled; they
             // are replaced by the sections' restyled elements joined in section order.
             elements.AddRange(sectionList.SelectMany(s => s.Elements));
-            var copied = document with
+            return document with
             {
                 Elements = [.. elements],
                 Sections = sectionList,
@@ -57,20 +57,17 @@ internal static class DocumentPreprocessor
                 FirstPageHeader = ResolveBand(document.FirstPageHeader, defaultStyle, defaultParagraphStyle),
                 FirstPageFooter = ResolveBand(document.FirstPageFooter, defaultStyle, defaultParagraphStyle)
             };
-            return copied;
         }
 
         // Without sections, the document's own elements are the content to restyle.
-        var elements1 = document.Elements.Select(element => ResolveElement(element, defaultStyle, defaultParagraphStyle)).ToArray();
-        var copied1 = document with
+        return document with
         {
-            Elements = elements1,
+            Elements = document.Elements.Select(element => ResolveElement(element, defaultStyle, defaultParagraphStyle)).ToArray(),
             PageHeader = ResolveBand(document.PageHeader, defaultStyle, defaultParagraphStyle),
             PageFooter = ResolveBand(document.PageFooter, defaultStyle, defaultParagraphStyle),
             FirstPageHeader = ResolveBand(document.FirstPageHeader, defaultStyle, defaultParagraphStyle),
             FirstPageFooter = ResolveBand(document.FirstPageFooter, defaultStyle, defaultParagraphStyle),
         };
-        return copied1;
     }
 
     /// <summary>

@@ -348,10 +348,10 @@ internal static class LineBreaker
                     // before the cluster's first character.
                     if ((charOffset > 0 || prevChar is not null) && prev is not null)
                     {
-                        var prevChar2 = prev.Value;
-                        if (LineBreakClasses.IsCjk(prevChar2) || LineBreakClasses.IsCjk(c))
+                        var previousRune = prev.Value;
+                        if (LineBreakClasses.IsCjk(previousRune) || LineBreakClasses.IsCjk(c))
                         {
-                            if (!LineBreakClasses.ForbiddenAtLineEnd(prevChar2) &&
+                            if (!LineBreakClasses.ForbiddenAtLineEnd(previousRune) &&
                                 !LineBreakClasses.ForbiddenAtLineStart(c))
                             {
                                 var candidate = new BreakCandidate(i, charOffset, InsertHyphen: false);

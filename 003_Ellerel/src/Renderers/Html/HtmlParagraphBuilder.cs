@@ -153,7 +153,7 @@ internal static class HtmlParagraphBuilder
     private static void WriteStyledContent(HtmlWriter w, HtmlStyleRegistry styles, TextStyle? style,
                                            string content, string? url)
     {
-        var clazz = styles.GetRunClass(style);
+        var runClass = styles.GetRunClass(style);
         var vertical = style?.Script switch
         {
             TextScript.SUPERSCRIPT => "sup",
@@ -161,13 +161,13 @@ internal static class HtmlParagraphBuilder
             _ => null,
         };
         // Recorded before opening, so the close below matches whichever wrapper was opened.
-        var wrap = url is not null || clazz is not null;
+        var wrap = url is not null || runClass is not null;
 
         // Every href passes through the scheme check before the writer escapes it.
         if (url is not null)
-            w.Open("a", ("href", HtmlEscape.Url(url)), ("class", clazz));
-        else if (clazz is not null)
-            w.Open("span", ("class", clazz));
+            w.Open("a", ("href", HtmlEscape.Url(url)), ("class", runClass));
+        else if (runClass is not null)
+            w.Open("span", ("class", runClass));
 
         if (vertical is not null)
             w.Open(vertical);

@@ -182,21 +182,17 @@ internal sealed class PdfEncryptor
             byte[] e = aes.EncryptCbc(repeated, kIv, PaddingMode.None);
 
             // Determine next hash function by mod3 of first 16 bytes.
-            int modVal;
-            byte[] nextHash;
-            var zeroI = 0;
+            var byteSum = 0;
             // The sum of the first 16 bytes of E taken mod 3 picks SHA-256, SHA-384 or SHA-512 for
             // the next round.
-            for (int i = 0; i < 16; i++) zeroI += e[i];
-            modVal = zeroI % 3;
+            for (int i = 0; i < 16; i++) byteSum += e[i];
 
-            nextHash = modVal switch
+            k = (byteSum % 3) switch
             {
                 0 => SHA256.HashData(e),
                 1 => SHA384.HashData(e),
                 _ => SHA512.HashData(e)
             };
-            k = nextHash;
 
             // At least 64 rounds always run; after that the loop stops once the last byte of E is
             // no greater than the round count minus 32, e.g. at round 64 it stops if that byte is

@@ -152,28 +152,28 @@ internal sealed class PdfPageContentRenderer
         // An image without a registered resource name draws nothing here and falls through to the
         // later checks.
         if (imageResourceNames is not null && cell.SourceElement is Image
-            && imageResourceNames.TryGetValue(cell, out string? make))
+            && imageResourceNames.TryGetValue(cell, out string? imageName))
         {
-            content.DrawImage(make, x, pdfY, cell.Width, cell.Height);
+            content.DrawImage(imageName, x, pdfY, cell.Width, cell.Height);
             return;
         }
 
-        if (cell.SourceElement is VectorGraphic vgFm)
+        if (cell.SourceElement is VectorGraphic graphic)
         {
-            if (formResourceNames is not null && formResourceNames.TryGetValue(cell, out string? makeFm))
+            if (formResourceNames is not null && formResourceNames.TryGetValue(cell, out string? formName))
             {
                 // The form is drawn with scale factors rather than a size, so they come from the
                 // box size over the graphic's intrinsic size; a zero intrinsic dimension gives an
                 // infinite or NaN scale.
-                content.DrawForm(makeFm, x, pdfY, cell.Width / vgFm.IntrinsicWidth, cell.Height / vgFm.IntrinsicHeight);
+                content.DrawForm(formName, x, pdfY, cell.Width / graphic.IntrinsicWidth, cell.Height / graphic.IntrinsicHeight);
                 return;
             }
 
             // When no form resource exists the graphic may have been registered as an image; with
             // neither, the cell draws nothing.
-            if (imageResourceNames is not null && imageResourceNames.TryGetValue(cell, out string? makeVec))
+            if (imageResourceNames is not null && imageResourceNames.TryGetValue(cell, out string? vectorImageName))
             {
-                content.DrawImage(makeVec, x, pdfY, cell.Width, cell.Height);
+                content.DrawImage(vectorImageName, x, pdfY, cell.Width, cell.Height);
             }
             return;
         }
@@ -331,12 +331,12 @@ internal sealed class PdfPageContentRenderer
         VerticalAlignment? vAlign = style?.VerticalAlignment;
 
         ShapedRun run = GlyphShaper.ShapeLine(fontResource.Face, cell.Value.AsSpan(), TextDirection.AUTO);
-        float width_ = run.WidthAt(fontSize);
+        float textWidth = run.WidthAt(fontSize);
         if (textStyle?.LetterSpacing is { } cellTracking && cellTracking != 0f)
         {
             // Letter spacing is added once per glyph, so the measured width matches what ShowText
             // lays out and alignment and decoration lengths agree.
-            width_ += cellTracking * run.Glyphs.Length;
+            textWidth += cellTracking * run.Glyphs.Length;
         }
         float innerWidth = width - left - right;
 
@@ -345,8 +345,8 @@ internal sealed class PdfPageContentRenderer
         {
             // Centering never moves text left of the left padding when it is wider than the inner
             // width; right alignment has no such clamp and may overflow leftward.
-            case TextAlignment.CENTER: textX = x + left + Math.Max(0f, (innerWidth - width_) / 2f); break;
-            case TextAlignment.RIGHT: textX = x + width - right - width_; break;
+            case TextAlignment.CENTER: textX = x + left + Math.Max(0f, (innerWidth - textWidth) / 2f); break;
+            case TextAlignment.RIGHT: textX = x + width - right - textWidth; break;
             case TextAlignment.LEFT:
             default: textX = x + left; break;
         }
@@ -368,11 +368,11 @@ internal sealed class PdfPageContentRenderer
 
         if (textStyle?.Underline == true)
         {
-            content.Underline(textX, textY, width_);
+            content.Underline(textX, textY, textWidth);
         }
         if (textStyle?.Strikethrough == true)
         {
-            content.Strikethrough(textX, textY, width_, fontSize);
+            content.Strikethrough(textX, textY, textWidth, fontSize);
         }
     }
 

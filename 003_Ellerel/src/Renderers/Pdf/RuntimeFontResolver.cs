@@ -59,8 +59,8 @@ internal sealed class RuntimeFontResolver
         
         // The key uses the store's resource name, so different family strings mapping to the same
         // built-in face share one entry.
-        var key2 = $"builtin:{FontStore.GetBuiltinResourceName(fontFamily, bold, italic)}";
-        return GetOrLoad(key2, () => FontStore.GetBuiltin(fontFamily, bold, italic));
+        var builtinKey = $"builtin:{FontStore.GetBuiltinResourceName(fontFamily, bold, italic)}";
+        return GetOrLoad(builtinKey, () => FontStore.GetBuiltin(fontFamily, bold, italic));
     }
 
     private LoadedFont GetOrLoad(string key, Func<FontFace> resolveFace)

@@ -61,18 +61,18 @@ sealed class XlsxStyleRegistry
     /// <summary>Bottom-border cell format on the sheet background (fill + border + alignment).</summary>
     public int GetHorizontalLineStyleIndex(HorizontalLine line)
     {
-        var bo = InternBorder(CellBorder.BottomOnly(line.Thickness, line.Color, line.Style));
+        var borderIdx = InternBorder(CellBorder.BottomOnly(line.Thickness, line.Color, line.Style));
         // The line cell keeps the sheet background so it doesn't show as a blank strip.
-        int fi = SheetBackground is { } sb
+        int fillIdx = SheetBackground is { } sb
             ? Intern(_fills, _fillIndex, sb)
             : 0;
-        return Intern(_cellFormats, _cellFormatIndex, new XlsxCellFormat(0, fi, bo, null, null, 0));
+        return Intern(_cellFormats, _cellFormatIndex, new XlsxCellFormat(0, fillIdx, borderIdx, null, null, 0));
     }
 
     public int GetStyleIndex(CellStyle? cellStyle, TextStyle? textStyle = null, ParagraphStyle? paragraphStyle = null)
     {
         // Font
-        var fi = GetFontIndex(textStyle);
+        var fontIdx = GetFontIndex(textStyle);
 
         // Fill — cell background takes priority over paragraph background
         int fillIdx = 0;
@@ -123,10 +123,10 @@ sealed class XlsxStyleRegistry
 
         // Return the shared default format only when every component is default. A set
         // SheetBackground always makes fillIdx nonzero, so it skips this shortcut.
-        if (fi == 0 && fillIdx == 0 && borderIdx == 0 && hAlign is null && vAlign is null && indent == 0 && readingOrder == 0)
+        if (fontIdx == 0 && fillIdx == 0 && borderIdx == 0 && hAlign is null && vAlign is null && indent == 0 && readingOrder == 0)
             return 0;  // use default cell format
 
-        var key = new XlsxCellFormat(fi, fillIdx, borderIdx, hAlign, vAlign, indent, readingOrder);
+        var key = new XlsxCellFormat(fontIdx, fillIdx, borderIdx, hAlign, vAlign, indent, readingOrder);
         return Intern(_cellFormats, _cellFormatIndex, key);
     }
 
