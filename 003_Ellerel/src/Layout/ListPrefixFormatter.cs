@@ -1,5 +1,5 @@
 using System.Globalization;
-using X = Ellerel.Core;
+using Ellerel.Core;
 
 namespace Ellerel.Layout;
 
@@ -10,8 +10,8 @@ namespace Ellerel.Layout;
 /// </summary>
 /// <remarks>
 /// <para>Bullets use the configured glyph, or <see cref="DEFAULT_BULLET"/> when none
-/// is given. Ordinals honour <see cref="X.DocList.Format"/>
-/// (<see cref="X.ListNumberFormat.DECIMAL"/>, alphabetic, Roman, or the lower-case
+/// is given. Ordinals honour <see cref="DocList.Format"/>
+/// (<see cref="ListNumberFormat.DECIMAL"/>, alphabetic, Roman, or the lower-case
 /// variants): index <c>0</c> with start <c>1</c> is <c>"1. "</c>, index <c>2</c> with
 /// start <c>5</c> is <c>"7. "</c>. Alphabetic sequences wrap past Z the same way
 /// spreadsheet columns do (27 → <c>"AA"</c>).</para>
@@ -25,9 +25,9 @@ internal static class ListPrefixFormatter
     /// </summary>
     public const float DEFAULT_INDENT_WIDTH = 24f;
 
-    public static string Format(X.DocList list, int index)
+    public static string Format(DocList list, int index)
     {
-        if (list.Kind == X.ListKind.UNORDERED)
+        if (list.Kind == ListKind.UNORDERED)
         {
             // A null glyph falls back to the default bullet; the trailing space always separates
             // the prefix from the item text.
@@ -36,12 +36,12 @@ internal static class ListPrefixFormatter
 
         // Start defaults to 1, so index 2 with no start gives 3; with start 5 it gives 7.
         int value = (list.Start ?? 1) + index;
-        string body = (list.Format ?? X.ListNumberFormat.DECIMAL) switch
+        string body = (list.Format ?? ListNumberFormat.DECIMAL) switch
         {
-            X.ListNumberFormat.LOWER_ALPHA => ToAlpha(value, true),
-            X.ListNumberFormat.UPPER_ALPHA => ToAlpha(value, false),
-            X.ListNumberFormat.LOWER_ROMAN => ToRoman(value, true),
-            X.ListNumberFormat.UPPER_ROMAN => ToRoman(value, false),
+            ListNumberFormat.LOWER_ALPHA => ToAlpha(value, true),
+            ListNumberFormat.UPPER_ALPHA => ToAlpha(value, false),
+            ListNumberFormat.LOWER_ROMAN => ToRoman(value, true),
+            ListNumberFormat.UPPER_ROMAN => ToRoman(value, false),
             _ => value.ToString(CultureInfo.InvariantCulture)
         };
         return $"{body}. ";

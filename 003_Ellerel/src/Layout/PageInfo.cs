@@ -1,4 +1,4 @@
-using X = Ellerel.Core;
+using Ellerel.Core;
 
 namespace Ellerel.Layout;
 
@@ -16,8 +16,8 @@ namespace Ellerel.Layout;
 internal sealed record PageInfo(
     float PageWidth,
     float PageHeight,
-    X.Thickness Margin,
-    System.Collections.Generic.IReadOnlyList<float> BreakOffsets,
+    Thickness Margin,
+    IReadOnlyList<float> BreakOffsets,
     LayoutBox? HeaderBox = null,
     LayoutBox? FooterBox = null,
     float HeaderHeight = 0f,
@@ -26,4 +26,4 @@ internal sealed record PageInfo(
     LayoutBox? FirstPageFooterBox = null,
     float RowHeight = 24f,
     string? HyphenationLanguage = null,
-    System.Collections.Generic.IReadOnlyDictionary<X.IElement, LayoutBox>? FootnoteBoxes = null);
+    IReadOnlyDictionary<IElement, LayoutBox>? FootnoteBoxes = null);
