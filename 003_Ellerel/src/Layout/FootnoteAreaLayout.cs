@@ -53,7 +53,7 @@ internal static class FootnoteAreaLayout
     // follows the marker on the same line.
     private static IReadOnlyList<IElement> NoteRuns(Footnote note, int number) =>
     [
-        new Text(number.ToString(global::System.Globalization.CultureInfo.InvariantCulture), note.MarkerStyle, Inline: true),
+        new Text(number.ToString(System.Globalization.CultureInfo.InvariantCulture), note.MarkerStyle, Inline: true),
         new Text(" ", note.MarkerStyle is { } s ? s with { Script = null } : null, Inline: true),
         .. note.Content.Children.Select(static (e, i) => (IElement)(e switch
         {

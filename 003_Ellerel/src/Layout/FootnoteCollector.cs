@@ -20,7 +20,7 @@ internal readonly record struct FootnoteContext(
     IReadOnlyDictionary<IElement, int> Numbers)
 {
     /// <summary>The marker text a mark that points at this note should print (spec 08b.2).</summary>
-    public string MarkerText(Footnote note) => Numbers[note].ToString(global::System.Globalization.CultureInfo.InvariantCulture);
+    public string MarkerText(Footnote note) => Numbers[note].ToString(System.Globalization.CultureInfo.InvariantCulture);
 }
 
 /// <summary>

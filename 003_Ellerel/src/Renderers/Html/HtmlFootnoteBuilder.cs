@@ -31,7 +31,7 @@ internal static class HtmlFootnoteBuilder
     /// number.
     /// </summary>
     public static void Write(HtmlWriter w, HtmlStyleRegistry styles,
-                             System.Collections.Generic.IReadOnlyList<FootnoteEntry> notes, HtmlRenderContext ctx)
+                             IReadOnlyList<FootnoteEntry> notes, HtmlRenderContext ctx)
     {
         if (notes.Count == 0) return;
 

@@ -56,7 +56,7 @@ internal sealed class PdfFileBuilder
         // layout.ExtGState(i) here, in the page resources, in the form resources and in
         // WriteExtGStateObjects.
         var orderedGs = extGStateNames == null
-            ? new System.Collections.Generic.List<KeyValuePair<byte, string>>()
+            ? new List<KeyValuePair<byte, string>>()
             : extGStateNames.OrderBy(kv => kv.Key).ToList();
 
         // Ordinal sort makes font object numbering deterministic. Position p in this array is what
@@ -182,7 +182,7 @@ internal sealed class PdfFileBuilder
         IReadOnlyList<PdfImageData>? images,
         IReadOnlyList<IReadOnlyList<HyperlinkAnnotation>> allAnnots,
         LoadedFont[] usedFonts,
-        System.Collections.Generic.List<KeyValuePair<byte, string>> orderedGs,
+        List<KeyValuePair<byte, string>> orderedGs,
         IReadOnlyList<PdfShadingData>? shadings, IReadOnlyList<PdfFormXObjectData>? formXObjects, PdfEncryptor? enc)
     {
         // One resources dictionary is built once and repeated on every page. Every font, image,
@@ -222,7 +222,7 @@ internal sealed class PdfFileBuilder
         PdfObjectLayout layout,
         IReadOnlyList<PdfImageData>? images,
         LoadedFont[] usedFonts,
-        System.Collections.Generic.List<KeyValuePair<byte, string>> orderedGs,
+        List<KeyValuePair<byte, string>> orderedGs,
         IReadOnlyList<PdfShadingData>? shadings, IReadOnlyList<PdfFormXObjectData>? formXObjects)
     {
         string fontEntries = string.Join(" ", usedFonts.Select((font, p) =>
@@ -230,7 +230,7 @@ internal sealed class PdfFileBuilder
 
         string fontResources = usedFonts.Length == 0 ? "" : "/Font << " + fontEntries + " >>";
 
-        var xobjectEntries = new System.Collections.Generic.List<string>();
+        var xobjectEntries = new List<string>();
         if (images is not null)
             xobjectEntries.AddRange(
                 Enumerable.Range(0, images.Count).Select(i => $"{images[i].ResourceName} {layout.Image(i)} 0 R"));
@@ -266,7 +266,7 @@ internal sealed class PdfFileBuilder
 
     private static void WriteFormXObjectObjects(PdfObjectWriter writer, PdfObjectLayout layout,
         IReadOnlyList<PdfFormXObjectData>? formXObjects,
-        System.Collections.Generic.List<KeyValuePair<byte, string>> orderedGs, PdfEncryptor? enc)
+        List<KeyValuePair<byte, string>> orderedGs, PdfEncryptor? enc)
     {
         if (formXObjects is null) return;
         for (int i = 0; i < formXObjects.Count; i++)
@@ -306,7 +306,7 @@ internal sealed class PdfFileBuilder
         if (images is null) return;
 
         int smaskIndex = 0;
-        var smaskObjects = new System.Collections.Generic.List<(int Id, PdfImageData Image)>();
+        var smaskObjects = new List<(int Id, PdfImageData Image)>();
         for (int i = 0; i < images.Count; i++)
         {
             PdfImageData img = images[i];
@@ -373,7 +373,7 @@ internal sealed class PdfFileBuilder
     }
 
     private static void WriteExtGStateObjects(PdfObjectWriter writer, PdfObjectLayout layout,
-        System.Collections.Generic.List<KeyValuePair<byte, string>> orderedGs)
+        List<KeyValuePair<byte, string>> orderedGs)
     {
         for (int g = 0; g < orderedGs.Count; g++)
         {
@@ -409,7 +409,7 @@ internal sealed class PdfFileBuilder
                 $"/Params << /ModDate {Lit(enc, PdfSyntax.FormatPdfDate(modificationDate))} /Size {att.Content.Length} >> " +
                 $"/Length {data.Length} >>", data);
 
-            var fileSpec = new System.Collections.Generic.List<string>
+            var fileSpec = new List<string>
             {
                 "/Type /Filespec",
                 // F holds the name as a literal string, UF as a Unicode text string.
@@ -479,7 +479,7 @@ internal sealed class PdfFileBuilder
         if (layout.Info is not int infoId)
             return;
 
-        var entries = new System.Collections.Generic.List<string>
+        var entries = new List<string>
         {
             "/CreationDate " + Lit(enc, PdfSyntax.FormatPdfDate(creationDate)),
             "/ModDate " + Lit(enc, PdfSyntax.FormatPdfDate(modificationDate)),
