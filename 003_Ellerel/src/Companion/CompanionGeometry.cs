@@ -43,7 +43,7 @@ internal static class CompanionGeometry
 
         // Fixed 800 width and 24 row-height fallback. Tables are left unsplit here because
         // ComputeSection repaginates them itself.
-        var engine = new DocumentLayoutEngine(documentWidth: 800, rowHeight: preprocessed.MinRowHeight ?? 24, hyphenationLanguage: preprocessed.HyphenationLanguage);
+        var engine = new DocumentLayoutEngine(documentWidth: DocumentLayoutEngine.DEFAULT_DOCUMENT_WIDTH, rowHeight: preprocessed.MinRowHeight ?? DocumentLayoutEngine.DEFAULT_ROW_HEIGHT, hyphenationLanguage: preprocessed.HyphenationLanguage);
         var fullLayout = engine.Layout(preprocessed, preprocess: false);
 
         var hitboxes = new List<HitboxDto>();

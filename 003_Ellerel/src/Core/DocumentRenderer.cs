@@ -38,7 +38,7 @@ public static class DocumentRenderer
 
         // The layout width is always 800; the minimum row height falls back to 24 when the
         // document sets none.
-        var engine = new DocumentLayoutEngine(800f, document.MinRowHeight ?? 24f, document.HyphenationLanguage);
+        var engine = new DocumentLayoutEngine(DocumentLayoutEngine.DEFAULT_DOCUMENT_WIDTH, document.MinRowHeight ?? DocumentLayoutEngine.DEFAULT_ROW_HEIGHT, document.HyphenationLanguage);
         var layout = LayoutWithBodyFields(document, format, engine);
 
         return format switch

@@ -56,7 +56,7 @@ internal static class BlockElementLayout
         Hyphenator? hyphenator, FootnoteContext? footnotes, FieldFormatter? fields)
     {
         // A list with no indent width uses 24 for the marker column.
-        var indent = list.IndentWidth ?? 24f;
+        var indent = list.IndentWidth ?? ListPrefixFormatter.DEFAULT_INDENT_WIDTH;
         // The content column is at least 1 wide, even when the indent takes the whole available
         // width.
         var contentColWidth = MathF.Max(1f, availableWidth - indent);

@@ -24,6 +24,6 @@ internal sealed record PageInfo(
     float FooterHeight = 0f,
     LayoutBox? FirstPageHeaderBox = null,
     LayoutBox? FirstPageFooterBox = null,
-    float RowHeight = 24f,
+    float RowHeight = DocumentLayoutEngine.DEFAULT_ROW_HEIGHT,
     string? HyphenationLanguage = null,
     IReadOnlyDictionary<IElement, LayoutBox>? FootnoteBoxes = null);

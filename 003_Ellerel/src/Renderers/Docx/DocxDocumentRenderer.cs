@@ -435,8 +435,8 @@ internal sealed class DocxDocumentRenderer : IDocumentRenderer<LayoutBox, byte[]
         {
             var pageSize = new PageSize
             {
-                Width = (uint)(pages.PageWidth * 20),  // twips
-                Height = (uint)(pages.PageHeight * 20)
+                Width = (uint)(pages.PageWidth * DocxConversions.TWIPS_PER_POINT),
+                Height = (uint)(pages.PageHeight * DocxConversions.TWIPS_PER_POINT)
             };
 
             // Auto-detect landscape

@@ -132,7 +132,7 @@ internal static class DocxListBuilder
             var cfg = configs[ilvl];
             // Indent adds up by depth, 24 points per level unless overridden, so with defaults
             // level 0 sits at 24 and level 1 at 48 before the 360-twip hanging gap is added.
-            indentAccumulator += cfg.IndentWidth ?? 24f;
+            indentAccumulator += cfg.IndentWidth ?? ListPrefixFormatter.DEFAULT_INDENT_WIDTH;
 
             string lvlText;
             NumberFormatValues fmt;

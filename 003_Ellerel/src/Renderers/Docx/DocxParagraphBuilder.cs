@@ -324,7 +324,7 @@ internal static partial class DocxParagraphBuilder
 
         // Model line spacing is relative to a 1.2 baseline, mapped so 1.2 gives 240 (single) in
         // auto mode. For example, 1.8 gives 360 (one and a half lines) and null is treated as 1.2.
-        var lineSpacing = (int)MathF.Round(240f * (style.LineSpacing ?? 1.2f) / 1.2f);
+        var lineSpacing = (int)MathF.Round(240f * (style.LineSpacing ?? FontDefaults.LINE_HEIGHT_MULTIPLIER) / FontDefaults.LINE_HEIGHT_MULTIPLIER);
         properties.SpacingBetweenLines = new SpacingBetweenLines
         {
             Before = SpacingTwips(style.SpacingBefore),
@@ -373,7 +373,7 @@ internal static partial class DocxParagraphBuilder
         // Points are converted to twips (1/20 pt), and negative values are clamped to 0. For
         // example, 6 pt becomes "120" and null becomes "0". The method never returns null despite
         // its nullable signature.
-        return ((int)MathF.Round(Math.Max(0, points ?? 0) * 20f))
+        return ((int)MathF.Round(Math.Max(0, points ?? 0) * DocxConversions.TWIPS_PER_POINT))
             .ToString(CultureInfo.InvariantCulture);
     }
 

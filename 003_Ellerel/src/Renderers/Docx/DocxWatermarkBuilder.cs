@@ -77,7 +77,7 @@ internal static class DocxWatermarkBuilder
         // is 48pt and width is 48 × 0.8 × 5 = 192pt.
         if (watermark.FontSize is float explicitSize)
         {
-            height = 1.2f * explicitSize;
+            height = FontDefaults.LINE_HEIGHT_MULTIPLIER * explicitSize;
             width = height * CHAR_ASPECT * charCount;
         }
         else

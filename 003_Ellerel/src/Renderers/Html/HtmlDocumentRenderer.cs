@@ -20,7 +20,7 @@ internal sealed class HtmlDocumentRenderer(DocumentMetadata? metadata = null,
     /// </summary>
     private static readonly string ResetCss =
         $$"""
-        .pp-doc{font-family:{{HtmlConversions.DefaultFontStack}};font-size:{{HtmlConversions.Length(10f)}};line-height:{{1.2f.ToString(CultureInfo.InvariantCulture)}};color:#000000}
+        .pp-doc{font-family:{{HtmlConversions.DefaultFontStack}};font-size:{{HtmlConversions.Length(DocumentLayoutEngine.DEFAULT_FONT_SIZE)}};line-height:{{DocumentLayoutEngine.LINE_HEIGHT_MULTIPLIER.ToString(CultureInfo.InvariantCulture)}};color:#000000}
         .pp-doc,.pp-doc *,.pp-doc *::before,.pp-doc *::after{box-sizing:border-box}
         .pp-doc p{margin:0;padding:0;white-space:pre-wrap}
         .pp-doc ul,.pp-doc ol{margin:0;padding-left:24pt}
@@ -131,7 +131,7 @@ internal sealed class HtmlDocumentRenderer(DocumentMetadata? metadata = null,
         // The text width is the page width minus the side margins. For example, 612pt with 72pt
         // margins on each side gives 468pt. Without page info, a fixed 800pt width is used,
         // matching the page rule.
-        float contentWidth = pages is null ? 800f : pages.PageWidth - pages.Margin.Left - pages.Margin.Right;
+        float contentWidth = pages is null ? DocumentLayoutEngine.DEFAULT_DOCUMENT_WIDTH : pages.PageWidth - pages.Margin.Left - pages.Margin.Right;
         HtmlRenderContext ctx = new(renderDate, contentWidth, imageBoxes, headingIds, headings, footnoteNumbers);
 
         string pageClass = BuildPageRule(pageRules, pages, index, sectionCount,
@@ -178,7 +178,7 @@ internal sealed class HtmlDocumentRenderer(DocumentMetadata? metadata = null,
 
         if (pages is null)
         {
-            pageRules.Add(".pp-page{width:" + HtmlConversions.Length(800f) + paint + "}");
+            pageRules.Add(".pp-page{width:" + HtmlConversions.Length(DocumentLayoutEngine.DEFAULT_DOCUMENT_WIDTH) + paint + "}");
             return "pp-page";
         }
 

@@ -85,7 +85,7 @@ internal static class HtmlWatermarkBuilder
             return fontSize;
 
         // Without page information a default page size is used.
-        float width = pages?.PageWidth ?? 800f;
+        float width = pages?.PageWidth ?? DocumentLayoutEngine.DEFAULT_DOCUMENT_WIDTH;
         float height = pages?.PageHeight ?? 1131.2001f;
         float diagonal = MathF.Sqrt(width * width + height * height);
 

@@ -975,7 +975,7 @@ internal sealed class PdfDocumentRenderer(
 
 	private static LayoutBox[] ReflowBand(PageBand band, float bandWidth, TextMeasurer measurer, FieldContext fieldContext, float rowHeight, string? hyphenationLanguage)
 	{
-		var engine = new DocumentLayoutEngine(800f, rowHeight, hyphenationLanguage);
+		var engine = new DocumentLayoutEngine(DocumentLayoutEngine.DEFAULT_DOCUMENT_WIDTH, rowHeight, hyphenationLanguage);
 		return PdfResourceCollector.CollectCells(engine.LayoutBand(band, bandWidth, measurer, fieldContext))
 			.OrderBy(c => c.Y)
 			.ThenBy(c => c.X)
