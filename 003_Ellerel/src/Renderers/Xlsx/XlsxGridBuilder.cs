@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using Ellerel.Core;
 using Ellerel.Fonts;
+using Ellerel.Fonts.Shared;
 using Ellerel.Layout;
 using Ellerel.Renderers.Shared;
 
@@ -642,7 +643,7 @@ internal sealed class XlsxGridBuilder
    // Excel's column width unit is the width of the digit 0 at the default
    // font size.
    private static readonly float ExcelColumnWidthUnit = FontStore
-      .GetBuiltin(fontFamily: null, italic: false, bold: false).MeasureWidth("0", 10f);
+      .GetBuiltin(fontFamily: null, italic: false, bold: false).MeasureWidth("0", FontDefaults.FONT_SIZE);
 
    // Number of grid columns covered from startColumn up to endX.
    private static int FindColumnSpan(IReadOnlyList<float> xCoordinates, int startColumn, float endX)

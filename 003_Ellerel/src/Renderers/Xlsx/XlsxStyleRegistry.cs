@@ -2,6 +2,7 @@ using System;
 using DocumentFormat.OpenXml.Spreadsheet;
 using System.Collections.Generic;
 using Ellerel.Core;
+using Ellerel.Fonts.Shared;
 using Ellerel.Renderers.Xlsx;
 using Color = Ellerel.Core.Color;
 using Colors = Ellerel.Core.Colors;
@@ -134,7 +135,7 @@ sealed class XlsxStyleRegistry
     {
         if (style is null) return 0;
 
-        var key = new XlsxFontStyle(style.FontWeight.IsBold(), style.Italic ?? false, style.Underline ?? false, style.FontSize ?? 10f,
+        var key = new XlsxFontStyle(style.FontWeight.IsBold(), style.Italic ?? false, style.Underline ?? false, style.FontSize ?? FontDefaults.FONT_SIZE,
             style.Color, style.FontFamily, style.Strikethrough ?? false, style.Script ?? TextScript.NORMAL);
         // A key equal to the default-constructed font maps to slot 0 rather than adding a
         // duplicate default font.

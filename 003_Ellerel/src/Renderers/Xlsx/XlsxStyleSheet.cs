@@ -1,4 +1,5 @@
-using Nfs = DocumentFormat.OpenXml.Spreadsheet;
+using Ellerel.Fonts.Shared;
+using Spreadsheet = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace Ellerel.Renderers.Xlsx;
 
@@ -16,7 +17,7 @@ internal sealed record XlsxFontStyle(
     Ellerel.Core.TextScript Script = Ellerel.Core.TextScript.NORMAL)
 {
     /// <summary>The default font: 10 pt, in the sans family the writer falls back to.</summary>
-    public XlsxFontStyle() : this(false, false, false, 10f, null, null) { }
+    public XlsxFontStyle() : this(false, false, false, FontDefaults.FONT_SIZE, null, null) { }
 }
 
 /// <summary>
@@ -27,8 +28,8 @@ internal sealed record XlsxCellFormat(
     int FontId,
     int FillId,
     int BorderId,
-    Nfs.HorizontalAlignmentValues? HorizontalAlignment,
-    Nfs.VerticalAlignmentValues? VerticalAlignment,
+    Spreadsheet.HorizontalAlignmentValues? HorizontalAlignment,
+    Spreadsheet.VerticalAlignmentValues? VerticalAlignment,
     int Indent = 0,
     uint ReadingOrder = 0)
 {
