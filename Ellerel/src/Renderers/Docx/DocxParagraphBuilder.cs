@@ -226,8 +226,7 @@ internal static partial class DocxParagraphBuilder
         {
             // Page values of 1/1 are placeholders; only the date is used for RENDER_DATE.
             var context = new FieldContext(1, 1, renderDate ?? FieldResolver.ResolveRenderDate(null));
-            var dateRun = BuildRun(field.Style, FieldResolver.Format(field, context));
-            return [dateRun];
+            return [BuildRun(field.Style, FieldResolver.Format(field, context))];
         }
 
         // Every kind other than PAGE and RENDER_DATE is written as NUMPAGES.

@@ -15,8 +15,7 @@ internal static class DocxTocBuilder {
     private const string PLACEHOLDER = "Right-click and choose Update Field to build the table of contents.";
 
     public static Paragraph Build(TableOfContents toc) {
-        int maxLevel = toc.MaxLevel;
-        string maxLevelString = maxLevel.ToString(CultureInfo.InvariantCulture);
+        string maxLevelString = toc.MaxLevel.ToString(CultureInfo.InvariantCulture);
         string instruction = $" TOC \\o \"1-{maxLevelString}\" \\h \\z \\u ";
 
         var beginRun = new OxRun(

@@ -146,8 +146,8 @@ internal static class HtmlParagraphBuilder
             return;
 
         // Resolve as page 1 of 1 with the render date of the context.
-        var resolver = new FieldContext(1, 1, ctx.RenderDate);
-        WriteStyledContent(w, styles, field.Style, FieldResolver.Format(field, resolver), null);
+        var fieldContext = new FieldContext(1, 1, ctx.RenderDate);
+        WriteStyledContent(w, styles, field.Style, FieldResolver.Format(field, fieldContext), null);
     }
 
     private static void WriteStyledContent(HtmlWriter w, HtmlStyleRegistry styles, TextStyle? style,

@@ -78,8 +78,7 @@ internal sealed class PdfDocumentRenderer(
 			{
 				// A serializer-wrapped opaque vector (an SVG watermark): it
 				// reaches the PDF as a raster, drawn as the watermark image.
-				var imageBox = new LayoutBox(wx, wy, ww, wh, new Image(vector.RasterizePng(ww, wh)));
-				watermarkImageBox = imageBox;
+				watermarkImageBox = new LayoutBox(wx, wy, ww, wh, new Image(vector.RasterizePng(ww, wh)));
 				return new PdfWatermarkContext(_watermark, pageWidth, pageHeight, null, wx, wy, ww, wh, null);
 			}
 

@@ -61,10 +61,10 @@ internal sealed class PdfEncryptor
         perms[8] = (byte)'T'; perms[9] = (byte)'a'; perms[10] = (byte)'d'; perms[11] = (byte)'b';
         RandomNumberGenerator.Fill(perms.AsSpan(12));
 
-        using var aes1 = Aes.Create();
-        aes1.Key = _fileKey;
+        using var aes = Aes.Create();
+        aes.Key = _fileKey;
         // The block is exactly 16 bytes, so it is encrypted as a single ECB block without padding.
-        _permsBlock = aes1.EncryptEcb(perms, PaddingMode.None);
+        _permsBlock = aes.EncryptEcb(perms, PaddingMode.None);
     }
 
     /// <summary>
